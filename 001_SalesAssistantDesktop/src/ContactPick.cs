@@ -1,0 +1,3 @@
+namespace SalesAssistant.Desktop;
+
+public sealed record ContactPick(string ContactId = "", bool CreateNew = false);

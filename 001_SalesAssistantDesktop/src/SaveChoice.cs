@@ -1,0 +1,8 @@
+namespace SalesAssistant.Desktop;
+
+public enum SaveChoice
+{
+	Save,
+	Discard,
+	Cancel
+}

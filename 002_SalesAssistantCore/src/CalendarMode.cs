@@ -1,0 +1,3 @@
+namespace SalesAssistant.Core;
+
+public enum CalendarMode { Day, Week, Month, Recent30Days, ToDo }
