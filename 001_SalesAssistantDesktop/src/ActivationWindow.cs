@@ -26,7 +26,7 @@ public sealed class ActivationWindow : Window
     private LicenseSession? session;
     public bool IsActivated { get; private set; }
     public ActivationWindow(Func<string> uuidReader, string publicKey, string licensePath,
-        DeviceBindingStatus reason = DeviceBindingStatus.MissingLicense,
+        DeviceBindingStatus reason = DeviceBindingStatus.MissingBinding,
         LicenseSession? session = null,
         Action<string>? successNotice = null)
     {
@@ -93,7 +93,7 @@ public sealed class ActivationWindow : Window
         panel.Children.Add(new TextBlock { Text = T("Your customer library is not changed by activation."),
             TextWrapping = TextWrapping.Wrap, Foreground = System.Windows.Media.Brushes.DimGray, Margin = new Thickness(0, 6, 0, 0) });
         RefreshMachine();
-        if (uuid != null && reason != DeviceBindingStatus.MissingLicense) ShowReason(reason);
+        if (uuid != null && reason != DeviceBindingStatus.MissingBinding) ShowReason(reason);
     }
     private static string T(string text) => TextCatalog.Get(text);
     public bool TryImportFile(string path)
@@ -131,7 +131,7 @@ public sealed class ActivationWindow : Window
             uuid = null;
             machine.Text = T("Machine code unavailable");
             copy.IsEnabled = import.IsEnabled = activate.IsEnabled = false;
-            ShowReason(DeviceBindingStatus.UnknownMachine);
+            ShowReason(DeviceBindingStatus.InvalidDevice);
         }
     }
     internal static string ReadClientBuild(string version)
@@ -151,18 +151,18 @@ public sealed class ActivationWindow : Window
     }
     private void ShowReason(DeviceBindingStatus reason) => status.Text = T(reason switch
     {
-        DeviceBindingStatus.UnknownDevice => "This authorization belongs to another computer. Please import one issued for this machine code.",
-        DeviceBindingStatus.UnknownMachine => "A valid system UUID could not be read. Retry or contact your software provider.",
-        DeviceBindingStatus.Expired => "Your 90-day trial has ended. Your customer records are preserved. Contact J. Rivera (555-0100) to purchase the full version and enter its activation code to continue.",
-        DeviceBindingStatus.ClockBackward => "The computer date has changed unexpectedly. Check the date or contact your software provider.",
-        DeviceBindingStatus.TrialUnavailable => "The trial record could not be verified. Contact your software provider. Your customer records are preserved.",
+        DeviceBindingStatus.DifferentDevice => "This authorization belongs to another computer. Please import one issued for this machine code.",
+        DeviceBindingStatus.InvalidDevice => "A valid system UUID could not be read. Retry or contact your software provider.",
+        DeviceBindingStatus.TrialExpired => "Your 90-day trial has ended. Your customer records are preserved. Contact J. Rivera (555-0100) to purchase the full version and enter its activation code to continue.",
+        DeviceBindingStatus.ClockError => "The computer date has changed unexpectedly. Check the date or contact your software provider.",
+        DeviceBindingStatus.InvalidTrialState => "The trial record could not be verified. Contact your software provider. Your customer records are preserved.",
         _ => "The authorization is invalid. Please import the original file or paste the complete activation code."
     });
     public bool TryActivate(string content)
     {
         if (uuid is null)
         {
-            ShowReason(DeviceBindingStatus.UnknownMachine);
+            ShowReason(DeviceBindingStatus.InvalidDevice);
             return false;
         }
         try

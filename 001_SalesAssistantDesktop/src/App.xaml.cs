@@ -19,14 +19,14 @@ public partial class App : System.Windows.Application
         if (installationLock is null) { if (!e.Args.Contains("--check-binding")) MessageBox.Show("CRM Sales Assistant or its updater is already running for this installation.\n\n此安装的软件或更新工具已在运行。", "CRM Sales Assistant"); Shutdown(40); return; }
         if (SalesAssistant.Deployment.UpdateEngine.HasPendingRecovery(AppContext.BaseDirectory)) { if (!e.Args.Contains("--check-binding")) MessageBox.Show("An update did not finish. Open the recovery tool at the following location, restore the previous program, then start again.\n\n更新尚未完成。请打开以下位置的更新工具恢复旧程序，再启动软件：\n\n" + Path.Combine(AppContext.BaseDirectory, "updater", "SalesAssistant.Updater.exe"), "CRM Sales Assistant"); Shutdown(41); return; }
         var deviceStatus = DeviceAccess.CheckInstalled();
-        if (e.Args.Contains("--check-binding")) { Shutdown(deviceStatus == SalesAssistant.Core.DeviceBindingStatus.Valid ? 0 : 20 + (int)deviceStatus); return; }
+        if (e.Args.Contains("--check-binding")) { Shutdown(deviceStatus == SalesAssistant.Core.DeviceBindingStatus.Allowed ? 0 : 20 + (int)deviceStatus); return; }
         var licenseSession = DeviceAccess.OpenSession();
         LicenseRuntime.Configure(licenseSession, DeviceAccess.SystemUuid, DeviceAccess.PublicKey, DeviceAccess.LicensePath);
-        if (deviceStatus != SalesAssistant.Core.DeviceBindingStatus.Valid)
+        if (deviceStatus != SalesAssistant.Core.DeviceBindingStatus.Allowed)
         {
             TextCatalog.Language = Preferences.Current.Language;
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            if (deviceStatus is SalesAssistant.Core.DeviceBindingStatus.HardwareChanged or SalesAssistant.Core.DeviceBindingStatus.MissingDependencies or SalesAssistant.Core.DeviceBindingStatus.SecurityBlocked)
+            if (deviceStatus is SalesAssistant.Core.DeviceBindingStatus.TrialExpired or SalesAssistant.Core.DeviceBindingStatus.ClockError or SalesAssistant.Core.DeviceBindingStatus.InvalidTrialState)
             {
                 string? oldCustomers = null;
                 try { if (File.Exists(SettingsFile)) oldCustomers = JsonSerializer.Deserialize<string>(File.ReadAllText(SettingsFile)); } catch { }

@@ -51,20 +51,20 @@ public static class DeviceAccess{
         try{
             string? uuid=cachedUuid??=SystemUuid();
 
-            if(uuid is null) return DeviceBindingStatus.Inconclusive;
+            if(uuid is null) return DeviceBindingStatus.InvalidDevice;
 
             if(!File.Exists(path))
                 LicenseStore.Migrate(Path.Combine(AppContext.BaseDirectory,"device-binding.json"),uuid,PublicKey,path);
 
-            if(!File.Exists(path)) return DeviceBindingStatus.NoLicense;
+            if(!File.Exists(path)) return DeviceBindingStatus.MissingBinding;
 
-            if(new FileInfo(path).Length>16384) return DeviceBindingStatus.LicenseTampered;
+            if(new FileInfo(path).Length>16384) return DeviceBindingStatus.InvalidBinding;
 
             return OpenSession().Check().Status;
         }catch(Exception exception) when(exception is IOException or UnauthorizedAccessException or System.Security.SecurityException){
-            return DeviceBindingStatus.LicenseTampered;
+            return DeviceBindingStatus.InvalidBinding;
         }catch(TimeoutException){
-            return DeviceBindingStatus.Inconclusive;
+            return DeviceBindingStatus.InvalidDevice;
         }
     }
 
@@ -112,5 +112,3 @@ public static class DeviceAccess{
     }
 }
 
-/// <summary>A contact choice: an existing contact by id, or a request to create a new one.</summary>
-public sealed record ContactPick(string ContactId="",bool CreateNew=false);

@@ -55,8 +55,8 @@ public static class LicenseText
     public static string Status(LicenseEvaluation value) => value.Status switch
     {
         DeviceBindingStatus.TrialExpired => TextCatalog.Get("Your 90-day trial has ended. Your customer records are preserved. Contact J.Doe (555-0100) to purchase the full version and enter its activation code to continue.") + "\n" + TextCatalog.Get("Expires: ") + Expiry(value),
-        DeviceBindingStatus.ClockRollback => TextCatalog.Get("The computer date has changed unexpectedly. Check the date or contact your software provider."),
-        DeviceBindingStatus.TrialCorrupt => TextCatalog.Get("The trial record could not be verified. Contact your software provider. Your customer records are preserved."),
+        DeviceBindingStatus.ClockError => TextCatalog.Get("The computer date has changed unexpectedly. Check the date or contact your software provider."),
+        DeviceBindingStatus.InvalidTrialState => TextCatalog.Get("The trial record could not be verified. Contact your software provider. Your customer records are preserved."),
         _ when value.Allowed && value.Kind == "Full" => TextCatalog.Get("Full version · Lifetime"),
         _ when value.Allowed => Badge(value) + "\n" + TextCatalog.Get("Expires: ") + Expiry(value),
         _ => TextCatalog.Get("Activation is required to continue.")

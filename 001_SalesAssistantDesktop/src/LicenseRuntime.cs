@@ -60,11 +60,11 @@ public static class LicenseRuntime
     /// <summary>I/O failures are reported as an unverifiable trial record, not as clock rollbacks.</summary>
     public static LicenseEvaluation SafeCheck()
     {
-        try { return Session?.Check() ?? new LicenseEvaluation(DeviceBindingStatus.BoundFull, "Full", null, 0); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return new LicenseEvaluation(DeviceBindingStatus.TrialCorrupt, null, null, 0); }
+        try { return Session?.Check() ?? new LicenseEvaluation(DeviceBindingStatus.Allowed, "Full", null, 0); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return new LicenseEvaluation(DeviceBindingStatus.InvalidTrialState, null, null, 0); }
     }
 
-    public static ActivationWindow Activation(Window? owner = null, DeviceBindingStatus reason = DeviceBindingStatus.ActivationRequired)
+    public static ActivationWindow Activation(Window? owner = null, DeviceBindingStatus reason = DeviceBindingStatus.MissingBinding)
     {
         var window = new ActivationWindow(uuidReader!, key, path, reason, Session, null);
         if (owner is not null) { window.Owner = owner; window.WindowStartupLocation = WindowStartupLocation.CenterOwner; }

@@ -5,8 +5,6 @@ namespace SalesAssistant.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record CreationRequest(CreationKind Kind, DateTime? Date = null, TimeSpan? Time = null);
-
     // One row in a meeting or journal preview list; the labels feed the row's buttons.
     private sealed record PreviewRow(string Time, string Subject, string State, string Body, object Value)
     {

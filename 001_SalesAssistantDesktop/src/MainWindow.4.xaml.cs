@@ -48,7 +48,7 @@ public partial class MainWindow : Window
                 var session = LicenseRuntime.Session ?? throw new InvalidOperationException("Activation required.");
                 var normalized = LicenseCodec.Normalize(input.Text);
                 var license = OwnerLicense.Read(normalized, session.IssuerPublicKey);
-                if (license == null || DeviceBinding.Verify(normalized, session.DeviceUuid, session.IssuerPublicKey) != DeviceBindingStatus.Valid)
+                if (license == null || DeviceBinding.Verify(normalized, session.DeviceUuid, session.IssuerPublicKey) != DeviceBindingStatus.Allowed)
                     throw new InvalidDataException(TextCatalog.Get("Advanced authorization is invalid for this device."));
                 var current = session.CurrentOwner();
                 var replace = current != null && current.PurchaseId != license.PurchaseId;

@@ -106,14 +106,17 @@ public partial class MainWindow
     {
         var w = Dialogs.Shell(this, SalesAssistant.Core.TextCatalog.Get("Settings"), 820, 640, out var stack, out var buttons);
         var tabs = new TabControl(); stack.Children.Add(tabs);
+        var changingMode = false;
         var general = Page("General");
         // Index 1 maps to "zh"; any other choice maps to "en".
         var language = new ComboBox { ItemsSource = new[] { "English", "中文" }, SelectedIndex = Preferences.Current.Language == "zh" ? 1 : 0 };
         Dialogs.Field(general, "Language / 语言", language);
         language.SelectionChanged += (_, _) =>
         {
-            Preferences.Current.Language = language.SelectedIndex == 1 ? "zh" : "en";
-            SalesAssistant.Core.TextCatalog.Load("Language");
+            // ChangeLanguage saves the preference and re-translates the main window; the Settings
+            // window is re-translated here.
+            try { ChangeLanguage(language.SelectedIndex == 1 ? "zh" : "en"); Localization.Apply(w); }
+            catch (Exception ex) { Dialogs.Error(w, ex); }
             // Localization is reapplied to the main window straight after the language changes.
             Localization.Apply(this);
         };
@@ -146,6 +149,38 @@ public partial class MainWindow
         aboutPage.Children.Add(Dialogs.Button(SalesAssistant.Core.TextCatalog.Get("Installation & Windows security guide"), () => ShowHelp("install")));
         aboutPage.Children.Add(Dialogs.Button(SalesAssistant.Core.TextCatalog.Get("Data & privacy statement"), () => ShowHelp("privacy")));
         buttons.Children.Add(Dialogs.Button(SalesAssistant.Core.TextCatalog.Get("Close"), () => w.Close())); w.ShowDialog();
+
+        StackPanel Page(string title)
+        {
+            var panel = new StackPanel { Margin = new Thickness(12) };
+            tabs.Items.Add(new TabItem { Header = SalesAssistant.Core.TextCatalog.Get(title), Content = panel });
+            return panel;
+        }
+        // The Settings box only mirrors onto the main window's toggle, whose handler saves the preference.
+        void SetAutoSave(bool value) => AutoSaveToggle.IsChecked = value;
+        // On failure the preference and the box go back to the old value under changingMode, so the
+        // handlers that the revert triggers return at once.
+        void UpdateMode(bool value)
+        {
+            if (changingMode) return;
+            var old = Preferences.Current.AdvancedMode;
+            try
+            {
+                Preferences.Current.AdvancedMode = value;
+                Preferences.Save();
+                ApplyInterfaceMode();
+                database.Children.Clear();
+                BuildDatabaseSettings(w, database);
+                ConfigureCopyChecks();
+            }
+            catch (Exception ex)
+            {
+                Preferences.Current.AdvancedMode = old;
+                changingMode = true; advanced.IsChecked = old; changingMode = false;
+                Dialogs.Error(w, ex);
+            }
+        }
+        void ShowHelp(string topic) => OpenDocument(topic switch { "block" => "禁止软件联网教程.md", "install" => "安装与Windows安全提示教程.md", _ => "客户资料保密与本地使用约定.md" });
     }
     /// <summary>
     /// The delete button and the Recycle Bin button share one visibility, taken from AdvancedMode.

@@ -565,9 +565,9 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
         if (!ConfirmDatabaseSwitch(owner, picker.FileName) || !LeaveCurrent()) return;
         try
         {
-            // saveCurrent is false because LeaveCurrent has already dealt with the current
-            // contact.
-            SwitchLibraryCore(picker.FileName, saveCurrent: false);
+            // Reminders are not started by the switch itself; the finally block below starts them
+            // once the message has been shown.
+            SwitchLibraryCore(picker.FileName, startReminders: false);
             owner.Close();
             try
             {

@@ -72,6 +72,21 @@ public partial class MainWindow : Window
 	/// FillContact and written into the draft by SaveCurrent.
 	/// </summary>
 	private readonly List<string> draftCategories=new();
+	private ContactStore contacts;
+	private RecordStore records;
+	private ContactListController lists;
+	private Contact? current;
+	private bool loading,dirty,closed,bindingList,listDescending,suggestionEdited;
+	private int pageOffset,recordOffset,recordTotal;
+	private CreationRequest? pendingCreation;
+	private CalendarView? calendar;
+	private RecycleBinWindow? recycleWindow;
+	private Window? reminderWindow;
+	private Panel? reminderItems;
+	private ReminderService? reminders;
+	private System.Windows.Interop.HwndSource? screenSource;
+	private bool screenAdjusting,screenAdjustmentPending;
+	private double screenMinimumWidth,screenMinimumHeight;
 
 
 	/// <summary>
@@ -172,7 +187,7 @@ public partial class MainWindow : Window
 		loading=false;
 	}
 
-	private ContactQuery Query()=>new(SearchInput.Text,(FilterCategory.SelectedItem as Category)?.Id??"",pageOffset,sortColumn:listSort,descending:listDescending,city:filterCity,sex:filterSex,meetingStatus:filterMeeting.Length==0?null:filterMeeting=="pending");
+	private ContactQuery Query()=>new(SearchInput.Text,(FilterCategory.SelectedItem as Category)?.Id??"",pageOffset,SortBy:listSort,Descending:listDescending,City:filterCity,Sex:filterSex,HasPendingMeeting:filterMeeting.Length==0?null:filterMeeting=="pending");
 
 	/// <summary>
 	/// Clears the selection, loads the page at pageOffset, and reloads the last real page when the

@@ -106,6 +106,22 @@ public partial class MainWindow
         catch (Exception e) { Dialogs.Error(this, e); }
     }
     private void RefreshCalendar() => calendar?.Reload();
+    private string ContactName(string contactId) => contacts.GetContactNames(new[] { contactId }).GetValueOrDefault(contactId, "");
+    private void EditCalendarMeeting(Meeting m)
+    {
+        try
+        {
+            if (records.GetMeeting(m.Id) is { } meeting && contacts.GetContact(meeting.ContactId) is { } contact) Dialogs.MeetingEditor(this, contact, records, meeting, AfterActivity);
+            else { Status("该日程已删除"); RefreshCalendar(); }
+        }
+        catch (Exception ex) { Dialogs.Error(this, ex); }
+    }
+    private void DeleteCalendarMeeting(Meeting m)
+    {
+        if (MessageBox.Show(this, TextCatalog.Get("确定删除该日程？已有 History 会保留。") + $"\n\n{m.DisplayTime}  {m.Subject}", TextCatalog.Get("确认删除"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        try { records.DeleteMeeting(m.Id, DateTimeOffset.Now); AfterActivity(); Status("日程已删除，History 保留"); }
+        catch (Exception ex) { Dialogs.Error(this, ex); }
+    }
     private void StartReminders()
     {
         reminders?.Stop();

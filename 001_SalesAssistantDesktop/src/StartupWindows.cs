@@ -27,7 +27,7 @@ public static class AboutDialog
             body.Children.Add(licenseInfo);
             body.Children.Add(Dialogs.Button(TextCatalog.Get("Change activation code"), () =>
             {
-                LicenseRuntime.Activation(win, DeviceBindingStatus.MachineIdChanged).ShowDialog();
+                LicenseRuntime.Activation(win, DeviceBindingStatus.DifferentDevice).ShowDialog();
                 LicenseRuntime.Refresh(); licenseInfo.Text = LicenseText.Status(LicenseRuntime.SafeCheck());
             }));
         }

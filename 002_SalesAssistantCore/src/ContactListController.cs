@@ -87,3 +87,12 @@ public sealed class ContactListController
 
     private sealed record ViewState(int Count, double Scroll, string? Selected, DateTimeOffset Seen);
 }
+
+public sealed class ContactListState
+{
+    public List<ContactSummary> Items { get; set; } = [];
+    public bool HasMore { get; set; }
+    public int TotalCount { get; set; }
+    public double ScrollOffset { get; set; }
+    public string? SelectedFileNo { get; set; }
+}

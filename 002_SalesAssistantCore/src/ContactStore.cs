@@ -88,8 +88,42 @@ public sealed class ContactStore
     public string SuggestFileNo()
     {
         using var c = db.Open(false);
-        var (value, width) = FileNumberWatermark.Read(c, null);
-        return "P" + (value + 1).ToString().PadLeft(width, '0');
+        using var t = c.BeginTransaction(true);
+        return FileNumberSequence.Suggest(c, t);
+    }
+
+    public Contact SaveContact(Contact draft, DateTimeOffset now, bool restartNumbering = false)
+    {
+        using var c = db.Open(false);
+        using var t = c.BeginTransaction();
+        var existing = draft.ContactId.Length == 0 ? null : Database.Read(c, t, "contact", draft.ContactId);
+        if (draft.ContactId.Length > 0 && (existing == null || existing.Deleted != null || existing.Modified != draft.UpdatedAt.UtcTicks))
+            throw new InvalidOperationException(TextCatalog.Get("客户资料已有更新，请重新打开后保存；本次修改尚未保存。"));
+        var stored = existing == null ? new Contact() : Database.Unpack<Contact>(existing);
+        var fields = draft.Fields.Select(p => (p.Key, Value: ProfileValues.Normalize(p.Key, p.Value, stored.Field(p.Key)))).Where(p => p.Value.Length > 0).ToDictionary(p => p.Key, p => p.Value);
+        var fileNo = draft.FileNo.Trim();
+        if (fileNo.Length > 64) throw new ArgumentException(TextCatalog.Get("编号最多填写64个字符，也可以留空。"));
+        var id = existing?.Id ?? Guid.NewGuid().ToString("N");
+        using (var cmd = Database.Command(c, t, "SELECT kind,id,file_no,modified,deleted,json FROM entities WHERE kind='contact' AND id<>$id AND $no<>'' AND json_extract(json,'$.FileNo')=$no COLLATE NOCASE LIMIT 1", ("$id", id), ("$no", fileNo)))
+        using (var r = cmd.ExecuteReader())
+            if (r.Read()) { var duplicate = Database.Row(r); throw new DuplicateFileNoException(Database.Unpack<Contact>(duplicate), duplicate.Deleted != null); }
+        var categories = draft.Categories.Select(Normalize).Distinct().ToList();
+        if (categories.Any(category => Database.Read(c, t, "category", category) is not { Deleted: null }))
+            throw new InvalidOperationException(TextCatalog.Get("请先创建分类，再添加到客户。"));
+        var stamp = new DateTimeOffset(Math.Max(now.UtcTicks, (existing?.Version ?? 0) + 1), TimeSpan.Zero);
+        DateTimeOffset After(Entity e) => new(Math.Max(stamp.UtcTicks, e.Version + 1), TimeSpan.Zero);
+        foreach (var membership in Database.List(c, t, "membership", id, deleted: true))
+        {
+            var keep = categories.Remove(Database.Unpack<string>(membership));
+            if (keep && membership.Deleted != null) Database.Put(c, t, Database.Pack("membership", membership.Id, id, Database.Unpack<string>(membership), After(membership)));
+            else if (!keep && membership.Deleted == null) Database.Put(c, t, membership with { Deleted = After(membership).UtcTicks });
+        }
+        foreach (var category in categories) Database.Put(c, t, Database.Pack("membership", id + "|" + category, id, category, stamp));
+        FileNumberSequence.Record(c, t, fileNo, restartNumbering);
+        Database.Put(c, t, Database.Pack("contact", id, id, new Contact { ContactId = id, FileNo = fileNo, Fields = fields, UpdatedAt = stamp }, stamp));
+        FileNumberWatermark.Advance(c, t, fileNo);
+        t.Commit();
+        return GetContact(id)!;
     }
 
     public Contact? GetContact(string contactId)
@@ -302,4 +336,15 @@ public sealed class ContactStore
         while (r.Read()) result.Add(r.GetString(0));
         return result;
     }
+}
+
+/// <summary>Names the numbered child fields of a contact: Child1, Child1Nickname, Child1DOB and so on.</summary>
+public static class ChildFields
+{
+    private static readonly System.Text.RegularExpressions.Regex Key = new("^Child([0-9]+)");
+    public static int Number(string key) { var match = Key.Match(key); return match.Success && int.TryParse(match.Groups[1].Value, out var n) ? n : 0; }
+    /// <summary>True for the names of children after the third, which have no fixed search column.</summary>
+    public static bool IsExtraName(string key) { var n = Number(key); return n >= 4 && (key == "Child" + n || key == "Child" + n + "Nickname"); }
+    public static string Label(int number, string relation) => relation.Trim().Length > 0 ? relation.Trim()
+        : TextCatalog.IsKnown("Child " + number) ? TextCatalog.Get("Child " + number) : TextCatalog.Get("Child") + " " + number;
 }

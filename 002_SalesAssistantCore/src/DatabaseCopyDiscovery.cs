@@ -33,6 +33,21 @@ public sealed class DatabaseCopyDiscovery:IDisposable
  /// gives "4096:&lt;ticks&gt;|missing".
  /// </summary>
  public static string Stamp(string path) => String.Join("|",new[]{path,path+"-wal"}.Select(p=>{var f=new FileInfo(p);return f.Exists?f.Length+":" +f.LastWriteTimeUtc.Ticks:"missing";}));
+ /// <summary>
+ /// The working copies Scan finds that hold something to bring into the current library, each with
+ /// its Stamp. A copy is compared again only when its Stamp or the current library's changes.
+ /// </summary>
+ public IReadOnlyList<(string Path,string Stamp)> Find(ContactStore current,CancellationToken token)
+ { var found=new List<(string,string)>();var mine=Stamp(current.DatabasePath);
+  foreach(var path in Scan(current.DatabasePath,token))
+  { token.ThrowIfCancellationRequested();var stamp=Stamp(path);CacheEntry? entry;lock(gate){if(disposed)break;cache.TryGetValue(path,out entry);}
+   // A copy that can't be compared now (busy, damaged) is left out until the next check, as in Scan.
+   if(entry?.Stamp!=stamp+"#"+mine){try{entry=new(stamp+"#"+mine,DateTimeOffset.Now,LibraryTransfer.Compare(current,path).Count>0);}
+    catch(Exception ex) when(ex is System.IO.IOException or System.IO.InvalidDataException or UnauthorizedAccessException or Microsoft.Data.Sqlite.SqliteException or System.Text.Json.JsonException){continue;}
+    lock(gate)if(!disposed)cache[path]=entry;}
+   if(entry.Different)found.Add((path,stamp));}
+  return found;
+ }
  public void Invalidate(){lock(gate)cache.Clear();}
  public void Dispose(){disposed=true;Invalidate();}
 }

@@ -26,7 +26,7 @@ public sealed record DatabaseHeader(string Id,string Purpose,string? Proof=null,
   RecordProvenance.Create(c,tx);}
  public static void EnableCopies(string path)
  {var db=new Database(path);
-  using(var check=db.Open(enableMigration:true)){if(Read(check)!=null)return;}
+  using(var check=db.Open()){if(Read(check)!=null)return;}
   SafetyBackup(path,"before-copy-check");
   // Re-reading inside the transaction keeps an identity written since the first check instead of
   // overwriting it.

@@ -30,7 +30,7 @@ public static class DeviceBinding
             // caught below as InvalidBinding.
             if (json.RootElement.TryGetProperty("Version", out var version) && version.GetInt32() == 3)
                 return OwnerLicense.Read(binding, publicKeyXml) is { } license
-                    ? license.DeviceHash == LicenseCodec.MachineCode(device.ToString()).Split('-')[2] ? DeviceBindingStatus.Valid : DeviceBindingStatus.DeviceMismatch
+                    ? license.DeviceHash == LicenseCodec.MachineCode(device.ToString()).Split('-')[2] ? DeviceBindingStatus.Allowed : DeviceBindingStatus.DifferentDevice
                     : DeviceBindingStatus.InvalidBinding;
             if (json.RootElement.TryGetProperty("Version", out var grantVersion) && grantVersion.GetInt32() == 2)
             {
@@ -55,7 +55,7 @@ public static class DeviceBinding
             // 32 bytes to compare with the 64 hex characters decoded below.
             var expected = SHA256.HashData(Encoding.UTF8.GetBytes(device.ToString("D")));
             var actual = Convert.FromHexString(document.DeviceHash);
-            return CryptographicOperations.FixedTimeEquals(expected, actual) ? DeviceBindingStatus.Valid : DeviceBindingStatus.DeviceMismatch;
+            return CryptographicOperations.FixedTimeEquals(expected, actual) ? DeviceBindingStatus.Allowed : DeviceBindingStatus.DifferentDevice;
         }
         catch (Exception exception) when (exception is JsonException or FormatException or CryptographicException or ArgumentException or System.Xml.XmlException or InvalidOperationException or OverflowException)
         {

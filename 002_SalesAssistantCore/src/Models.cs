@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
@@ -50,6 +52,21 @@ public sealed class OwnerLicense
     }
     private sealed record Envelope(int Version, string Payload, string Signature);
     private sealed record Payload(string LicenseId, string PurchaseId, string Purchaser, string Role, string DeviceHash, string DevicePublicKey, string[] PredecessorDeviceHashes, long IssuedUtcTicks);
+    /// <summary>Reads a version 3 licence: the Base64 payload must carry the issuer's signature over "SalesAssistant|owner-v3|" + payload and valid ids and device hashes; null otherwise.</summary>
+    public static OwnerLicense? Read(string content, string issuerKeyXml)
+    {
+        try
+        {
+            if (JsonSerializer.Deserialize<Envelope>(content) is not { Version: 3, Payload: { } payload, Signature: { } signature }) return null;
+            using var rsa = RSA.Create();
+            rsa.FromXmlString(issuerKeyXml);
+            if (!rsa.VerifyData(Encoding.UTF8.GetBytes("SalesAssistant|owner-v3|" + payload), Convert.FromBase64String(signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) return null;
+            var p = JsonSerializer.Deserialize<Payload>(Convert.FromBase64String(payload));
+            return p is { Purchaser: not null, Role: not null, DevicePublicKey: not null, PredecessorDeviceHashes: { } previous } && Id(p.LicenseId) && Id(p.PurchaseId) && Hash(p.DeviceHash) && previous.All(Hash)
+                ? new OwnerLicense(p, content) : null;
+        }
+        catch (Exception e) when (e is JsonException or FormatException or CryptographicException or ArgumentException or System.Xml.XmlException or InvalidOperationException) { return null; }
+    }
     internal static bool Id(string value) => Guid.TryParseExact(value, "N", out var g) && g != Guid.Empty;
     internal static bool Hash(string value) => value is not null && value.Length == 64 && value.All(c => c is >= '0' and <= '9' or >= 'A' and <= 'F');
 }

@@ -84,6 +84,9 @@ public sealed class RecycleBinStore {
         tx.Commit();
     }
 
+    private static List<Entity> Verify(SqliteConnection c, SqliteTransaction tx, IReadOnlyList<ContactDeletionTarget> expected, bool deleted) =>
+        expected.Select(target => Database.Read(c, tx, "contact", target.ContactId) is { } e && (e.Deleted != null) == deleted && e.Version == target.Version ? e : throw Changed()).ToList();
+
     public void Purge(IReadOnlyList<ContactDeletionTarget> expected, DateTimeOffset now) {
         using var c = db.Open();
         using var tx = c.BeginTransaction();
@@ -92,6 +95,7 @@ public sealed class RecycleBinStore {
             MarkPurged(c, tx, row.Id, stamp);
             RecordProvenance.Purged(c, tx, row.Id, stamp);
         }
+        ActImportPrivacy.ApplyPurges(c, tx, expected.Select(t => t.ContactId).ToList());
         ApplyPurges(c, tx);
         Database.Validate(c, tx);
         tx.Commit();

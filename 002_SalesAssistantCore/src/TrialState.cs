@@ -10,7 +10,7 @@ public interface ITrialStateStore
     void Write(TrialState state);
 }
 
-public record TrialState(string DeviceHash, long FirstActivatedUtcTicks, long LastSeenUtcTicks, string ReminderDate);
+public record TrialState(string DeviceHash, long FirstActivatedUtcTicks, long LastSeenUtcTicks, string? ReminderDate);
 
 public sealed class TrialStateStore(string licensePath) : ITrialStateStore
 {
