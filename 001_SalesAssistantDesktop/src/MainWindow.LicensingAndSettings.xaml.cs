@@ -20,8 +20,8 @@ public partial class MainWindow
 {
     public void UpdateLicenseDisplay(LicenseEvaluation value)
     {
-        // The badge is visible only for Kind "Free", but its text and tooltip are always updated.
-        TrialBadge.Visibility = value.Kind == "Free" ? Visibility.Visible : Visibility.Collapsed;
+        // The badge is visible only for Kind "Trial", but its text and tooltip are always updated.
+        TrialBadge.Visibility = value.Kind == "Trial" ? Visibility.Visible : Visibility.Collapsed;
         TrialBadge.Text = LicenseText.Badge(value);
         TrialBadge.ToolTip = LicenseText.Status(value);
     }

@@ -370,6 +370,29 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
     }
 
     /// <summary>
+    /// Stores edges, not a size: Value computes width and height as differences, so Left 10 and
+    /// Right 110 give a width of 100.
+    /// </summary>
+    private struct ScreenRect { public int Left, Top, Right, Bottom; public readonly System.Windows.Rect Value => new(Left, Top, Right - Left, Bottom - Top); }
+    private struct ScreenPoint { public int X; public int Y; }
+    private struct ScreenMonitorInfo
+    {
+        public int Size; public ScreenRect Monitor; public ScreenRect Work; public uint Flags;
+    }
+    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowRect")]
+    static extern bool GetScreenWindowRect(System.IntPtr window, out ScreenRect rect);
+    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetCursorPos")]
+    static extern bool GetScreenCursorPos(out ScreenPoint point);
+    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "MonitorFromPoint")]
+    static extern System.IntPtr ScreenMonitorFromPoint(ScreenPoint point, uint flags);
+    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "MonitorFromWindow")]
+    static extern System.IntPtr ScreenMonitorFromWindow(System.IntPtr window, uint flags);
+    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetMonitorInfoW")]
+    static extern bool GetScreenMonitorInfo(System.IntPtr monitor, ref ScreenMonitorInfo information);
+    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetWindowPos")]
+    static extern bool SetScreenWindowPos(System.IntPtr window, System.IntPtr insertAfter, int x, int y, int width, int height, uint flags);
+
+    /// <summary>
     /// Pure geometry: shrinks the window to fit the padded work area, then either centers it or
     /// slides it inside.
     /// </summary>

@@ -243,6 +243,77 @@ public partial class MainWindow : Window
 		Dispatcher.BeginInvoke(new Action(()=>{FindVisual<ScrollViewer>(ListGrid)?.ScrollToVerticalOffset(lists.Current.ScrollOffset);bindingList=false;}),DispatcherPriority.Loaded);
 	}
 
+	/// <summary>
+	/// Rebuilds the city, sex and meeting filter boxes from the current filter values. Each box is
+	/// wired after its selection is set, so a rebuild never starts a search.
+	/// </summary>
+	private void InitializeContactFilters()
+	{
+		ContactFilters.Children.Clear();
+		void Filter(string label,string value,Action<string> apply,IEnumerable<(string Value,string Text)> items)
+		{
+			var box=new ComboBox{ItemsSource=items.Select(i=>new KeyValuePair<string,string>(i.Value,i.Text)).ToList(),SelectedValuePath="Key",DisplayMemberPath="Value",SelectedValue=value,MinWidth=130,Margin=new Thickness(3)};
+			System.Windows.Automation.AutomationProperties.SetName(box,TextCatalog.Get(label));
+			box.SelectionChanged+=(sender,e)=>{apply(box.SelectedValue as string??"");FilterChanged(sender,e);};
+			ContactFilters.Children.Add(box);
+		}
+		Filter("City",filterCity,v=>filterCity=v,contacts.ListCities().Select(c=>(c,c)).Prepend(("",TextCatalog.Get("All cities"))));
+		// "unknown" asks the store for contacts with no sex recorded.
+		Filter("Primary contact sex",filterSex,v=>filterSex=v,[("",TextCatalog.Get("Primary contact sex")),("Male",TextCatalog.Get("Male")),("Female",TextCatalog.Get("Female")),("unknown",TextCatalog.Get("Not recorded"))]);
+		// Query turns "pending" into true and any other non-empty value into false.
+		Filter("Meetings",filterMeeting,v=>filterMeeting=v,[("",TextCatalog.Get("All contacts")),("pending",TextCatalog.Get("Has pending meetings")),("none",TextCatalog.Get("No pending meetings"))]);
+	}
+
+	private void ResetContactFilters()
+	{
+		filterCity=filterSex=filterMeeting="";
+		InitializeContactFilters();
+	}
+
+	/// <summary>
+	/// Shows the sort arrow on the column the store sorts by; the other columns show none.
+	/// </summary>
+	private void ApplySortIndicators()
+	{
+		foreach(var column in ListGrid.Columns)column.SortDirection=column.SortMemberPath!=listSort?null:listDescending?System.ComponentModel.ListSortDirection.Descending:System.ComponentModel.ListSortDirection.Ascending;
+	}
+
+	/// <summary>
+	/// The store sorts, not the grid: a click on the sorted column reverses it, a click on another
+	/// column sorts that one ascending, and the list reloads from the first page.
+	/// </summary>
+	private async void ListSorting(object sender,DataGridSortingEventArgs e)
+	{
+		e.Handled=true;
+		if(!LeaveCurrent())return;
+		listDescending=listSort==e.Column.SortMemberPath&&!listDescending;
+		listSort=e.Column.SortMemberPath;
+		pageOffset=0;
+		await LoadList();
+	}
+
+	/// <summary>
+	/// Depth-first search of the visual tree below root; null before the template is applied.
+	/// </summary>
+	private static T? FindVisual<T>(DependencyObject root) where T:DependencyObject
+	{
+		for(var i=0;i<System.Windows.Media.VisualTreeHelper.GetChildrenCount(root);i++)
+		{
+			var child=System.Windows.Media.VisualTreeHelper.GetChild(root,i);
+			if((child as T??FindVisual<T>(child)) is {} found)return found;
+		}
+		return null;
+	}
+
+	/// <summary>
+	/// The nearest T at or above item; text elements such as a Run climb through the logical tree.
+	/// </summary>
+	private static T? Ancestor<T>(DependencyObject? item) where T:DependencyObject
+	{
+		while(item is not null and not T)item=item is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D?System.Windows.Media.VisualTreeHelper.GetParent(item):LogicalTreeHelper.GetParent(item);
+		return item as T;
+	}
+
 	private void ListSelected(object? sender,SelectionChangedEventArgs e){
 		// Remembers only selections the user makes, not those set by BindList.
 		if(!bindingList&&ListGrid.SelectedItem is ContactSummary selected)lists.Current.SelectedFileNo=selected.ContactId;
