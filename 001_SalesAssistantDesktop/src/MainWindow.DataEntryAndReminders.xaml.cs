@@ -333,7 +333,7 @@ public partial class MainWindow
                 "Sex" => "Sex",
                 "Nickname" => "English Name",
                 "Relation" => "Relationship",
-                "SIN" => "SIN", "Mobile" => "Mobile", "Email" => "E-mail", _ => "Name"
+                "SIN" => "SIN", "Mobile" => "Mobile", "Email" => "Email", _ => "Name"
             };
             return SalesAssistant.Core.TextCatalog.Get(p) + " / " + SalesAssistant.Core.TextCatalog.Get(field);
         }

@@ -112,7 +112,7 @@ public static partial class LibraryTransfer
                 Put(p.Current, (p.Current ?? p.Incoming!) with { Deleted = Math.Max(now.UtcTicks, Math.Max(p.Current?.Version ?? 0, p.Incoming?.Version ?? 0) + 1) }, "移入回收站");
             else
             {
-                var source = p.Incoming is { Kind: "contact" } s ? s : throw new InvalidOperationException("Only a contact from the other copy can be restored as a new contact.");
+                var source = p.Incoming!;
                 var id = Guid.NewGuid().ToString("N"); var contact = Database.Unpack<Contact>(source);
                 contact.ContactId = id; contact.UpdatedAt = now;
                 if (Taken(c, tx, id, contact.FileNo)) { var (value, width) = FileNumberWatermark.Read(c, tx); contact.FileNo = "P" + (value + 1).ToString().PadLeft(width, '0'); }

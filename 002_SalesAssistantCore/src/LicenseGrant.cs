@@ -20,9 +20,7 @@ public sealed record LicenseGrant(string Kind, long IssuedUtcTicks)
         status = DeviceBinding.Verify(content, uuid, publicKeyXml);
         if (status != DeviceBindingStatus.Allowed) return null;
         using var json = JsonDocument.Parse(content);
-        var version = json.RootElement.GetProperty("Version").GetInt32();
-        return version == 2 ? ReadV2(content, Guid.Parse(uuid), publicKeyXml, out status)
-            : new("Full", version == 3 ? OwnerLicense.Read(content, publicKeyXml)!.IssuedUtcTicks : 0);
+        return json.RootElement.GetProperty("Version").GetInt32() == 2 ? ReadV2(content, Guid.Parse(uuid), publicKeyXml, out status) : new("Full", 0);
     }
 
     /// <summary>DeviceBinding.Verify hands version 2 texts here, so this does not call it.</summary>

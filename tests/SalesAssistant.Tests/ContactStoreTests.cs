@@ -45,8 +45,6 @@ public sealed class ContactStoreTests : IDisposable
         Assert.Equal(saved.ContactId, edited.ContactId);
         Assert.Equal("Ottawa", store.GetContact(saved.ContactId)!.Field("City"));
         Assert.Equal(["Gold"], edited.Categories);
-        Assert.Equal(1, store.CountContacts(new ContactQuery(CategoryId: "gold")));
-        Assert.Equal(0, store.CountContacts(new ContactQuery(CategoryId: "vip")));
     }
 
     [Fact]

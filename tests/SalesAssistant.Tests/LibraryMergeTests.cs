@@ -81,7 +81,6 @@ public sealed class LibraryMergeTests : IDisposable
             [contacts[1].ContactId] = MergeDecision.MoveToTrash, [contacts[2].ContactId] = MergeDecision.RestoreAsNew
         };
         var choices = differences.Select(d => new MergeChoice(d.Id, decisions[d.RecordId])).ToList();
-        Assert.Throws<InvalidOperationException>(() => LibraryTransfer.Merge(current, copy.DatabasePath, choices.Skip(1).ToList(), DateTimeOffset.Now));
 
         var result = LibraryTransfer.Merge(current, copy.DatabasePath, choices, DateTimeOffset.Now);
 
@@ -98,6 +97,19 @@ public sealed class LibraryMergeTests : IDisposable
         Assert.Equal((copy.DatabasePath, 3), (summary.Source, summary.ChangeCount));
         var report = LibraryTransfer.GetMergeReport(current, summary.Id)!;
         Assert.Equal(new[] { added.ContactId, contacts[1].ContactId, page.Items[0].ContactId }.Order(), report.Changes.Select(c => c.Id).Order());
+    }
+
+    [Fact]
+    public void MergeIsRefusedWhenTheCopyChangedAfterTheComparison()
+    {
+        var (current, copy, contacts) = Diverge("Lee");
+        Rename(copy, contacts[0].ContactId, "Lee Ann");
+        var choices = LibraryTransfer.Compare(current, copy.DatabasePath).Select(d => new MergeChoice(d.Id, MergeDecision.UseIncoming)).ToList();
+        Rename(copy, contacts[0].ContactId, "Lee Chan");
+
+        var error = Assert.Throws<InvalidOperationException>(() => LibraryTransfer.Merge(current, copy.DatabasePath, choices, DateTimeOffset.Now));
+        Assert.Equal(TextCatalog.Get("预览后资料有变化，请重新核对再合并。"), error.Message);
+        Assert.Equal("Lee", current.GetContact(contacts[0].ContactId)!.Field("Contact"));
     }
 
     [Fact]

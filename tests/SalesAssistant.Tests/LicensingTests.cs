@@ -78,3 +78,22 @@ public sealed class LicensingTests : IDisposable
         Assert.Contains(LicenseCodec.MachineCode(Uuid), LicenseCodec.MachineRequest(Uuid, "1.0.0", "1.0.0-a1"));
     }
 }
+
+[Collection(nameof(TextCatalogTests))]
+public sealed class AccessPolicyTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("access-").FullName;
+    public void Dispose() { AccessPolicy.BeforeAccess = null; Directory.Delete(folder, true); }
+
+    [Fact]
+    public void LibraryIsRefusedWhileTheLicenceRefusesButABackupCanStillBeSaved()
+    {
+        var path = Path.Combine(folder, "Sales.salesdb");
+        new ContactStore(path).SaveContact(new Contact { FileNo = "P00001" }, DateTimeOffset.Now);
+        AccessPolicy.BeforeAccess = () => throw new LicenseRequiredException();
+
+        Assert.Throws<LicenseRequiredException>(() => new ContactStore(path));
+        LibraryTransfer.Backup(path, Path.Combine(folder, "Copy.salesdb"));
+        Assert.True(File.Exists(Path.Combine(folder, "Copy.salesdb")));
+    }
+}

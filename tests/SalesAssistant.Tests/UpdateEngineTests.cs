@@ -89,6 +89,17 @@ public sealed class UpdateEngineTests : IDisposable
         Assert.NotNull(again);
     }
 
+    [Fact]
+    public void PathsThatLeaveTheInstallationOrHoldUserDataAreRefused() {
+        foreach (var path in new[] { "lib/../../outside.dll", "/etc/passwd", "C:\\Windows\\x.dll" })
+            Assert.Throws<InvalidDataException>(() => DeploymentPaths.Resolve(root, path));
+        Directory.CreateSymbolicLink(Path.Combine(root, "lib"), Path.GetTempPath());
+        Assert.Throws<IOException>(() => DeploymentPaths.Resolve(root, "lib/new.dll"));
+        Assert.False(DeploymentPaths.IsDeploymentFile(".update-state/journal.json"));
+        Assert.False(DeploymentPaths.IsDeploymentFile("Sales.salesdb"));
+        Assert.True(DeploymentPaths.IsDeploymentFile("lib/new.dll"));
+    }
+
     private sealed class SynchronousProgress(Action<UpdateProgress> report) : IProgress<UpdateProgress>
     {
         public void Report(UpdateProgress value) => report(value);
