@@ -9,15 +9,16 @@ namespace SalesAssistant.Desktop;
 
 public partial class MainWindow : Window
 {
+    void ManageCategoriesClick(object sender, RoutedEventArgs e) { if (!LeaveCurrent()) return; ManageCategories(); }
     void ManageCategories()
     {
-        var w = Dialogs.Window("Category management", 520, 560, out var form, out _);
+        var w = Dialogs.Shell(this, TextCatalog.Get("Manage categories"), 520, 560, out var form, out _);
         void Refresh()
         {
             LoadCategories();
             if (current?.ContactId is { Length: > 0 } id && contacts.GetContact(id) is { } refreshed)
                 FillContact(refreshed);
-            LoadList();
+            _ = LoadList();
             Repaint();
         }
         void Rename(Category category)
@@ -52,7 +53,7 @@ public partial class MainWindow : Window
         footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         add.HorizontalAlignment = HorizontalAlignment.Left; Grid.SetColumn(add, 0); footer.Children.Add(add);
         var close = Dialogs.Button("Close", () => w.Close()); close.HorizontalAlignment = HorizontalAlignment.Right; Grid.SetColumn(close, 2); footer.Children.Add(close);
-        var shell = (DockPanel)w.Content; DockPanel.SetDock(footer, Dock.Bottom); footer.Margin = new Thickness(0, 10, 0, 0); shell.Children.Remove(shell.Children[2]); shell.Children.Add(footer);
+        var shell = (DockPanel)w.Content; DockPanel.SetDock(footer, Dock.Bottom); footer.Margin = new Thickness(0, 10, 0, 0); shell.Children.RemoveAt(0); shell.Children.Insert(0, footer);
         Repaint(); w.ShowDialog();
     }
 }

@@ -93,6 +93,7 @@ public partial class MainWindow
     private void Status(string text) { StatusText.Text = TextCatalog.Get(text); }
     private void CalendarClick(object sender, RoutedEventArgs e) { if (!LeaveCurrent()) return; OpenCalendar(); }
     private void LibraryClick(object sender, RoutedEventArgs e) { if (!LeaveCurrent()) return; ManageLibrary(); }
+    private void AboutClick(object sender, RoutedEventArgs e) => AboutDialog.Create(this).ShowDialog();
     private void OpenCalendar()
     {
         try

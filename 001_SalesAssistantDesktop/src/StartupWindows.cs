@@ -53,6 +53,7 @@ public static class AboutDialog
         actions.Children.Add(Dialogs.Button(TextCatalog.Get("License & Notices"), () => CreateNotices(win).ShowDialog()));
         actions.Children.Add(Dialogs.Button(TextCatalog.Get("Install update"), () =>
         {
+            if (owner is MainWindow main) { win.Close(); main.BeginSoftwareUpdate(); return; }
             var updater = Path.Combine(AppContext.BaseDirectory, "updater", "SalesAssistant.Updater.exe");
             if (!File.Exists(updater)) { MessageBox.Show(win, TextCatalog.Get("The update tool is missing. Please use the complete installation package.")); return; }
             try { Process.Start(new ProcessStartInfo(updater) { UseShellExecute = true }); } catch (Exception) { MessageBox.Show(win, TextCatalog.Get("The update tool could not be opened.")); }

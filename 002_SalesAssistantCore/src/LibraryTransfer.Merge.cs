@@ -113,6 +113,9 @@ public static partial class LibraryTransfer
             else
             {
                 var source = p.Incoming!;
+                // This version of the other copy is handled: Compare offers it again only after the copy changes it.
+                if (p.Current == null) RecycleBinStore.MarkPurged(c, tx, d.RecordId, source.Version);
+                else if (p.Current.Deleted != null) Database.Put(c, tx, p.Current with { Modified = source.Version });
                 var id = Guid.NewGuid().ToString("N"); var contact = Database.Unpack<Contact>(source);
                 contact.ContactId = id; contact.UpdatedAt = now;
                 if (Taken(c, tx, id, contact.FileNo)) { var (value, width) = FileNumberWatermark.Read(c, tx); contact.FileNo = "P" + (value + 1).ToString().PadLeft(width, '0'); }

@@ -139,7 +139,7 @@ public sealed class LicenseSession
                 : new(DeviceBindingStatus.Allowed, "Trial", expires, remaining);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException
-            or ArgumentException)
+            or ArgumentException or InvalidDataException)
         {
             return new(DeviceBindingStatus.InvalidTrialState, "Trial");
         }

@@ -113,20 +113,28 @@ public sealed class LibraryMergeTests : IDisposable
     }
 
     [Fact]
-    public void ContactPurgedInTheCurrentLibraryIsNotBroughtBack()
+    public void ContactDeletedHereComesBackOnlyAsNewAndOnlyOnce()
     {
-        var (current, copy, contacts) = Diverge("Lee");
+        var (current, copy, contacts) = Diverge("Lee", "Wong");
         var bin = new RecycleBinStore(current);
         current.DeleteContact(contacts[0].ContactId, DateTimeOffset.Now);
         bin.Purge(bin.ListDeleted(), DateTimeOffset.Now);
+        current.DeleteContact(contacts[1].ContactId, DateTimeOffset.Now);
         Rename(copy, contacts[0].ContactId, "Lee Ann");
+        Rename(copy, contacts[1].ContactId, "Wong Kit");
 
-        var difference = Assert.Single(LibraryTransfer.Compare(current, copy.DatabasePath));
-        Assert.False(LibraryTransfer.Detail(current, copy.DatabasePath, difference).CanUseIncoming);
-        Assert.Throws<InvalidOperationException>(() => LibraryTransfer.Merge(current, copy.DatabasePath, [new(difference.Id, MergeDecision.UseIncoming)], DateTimeOffset.Now));
-        LibraryTransfer.Merge(current, copy.DatabasePath, [new(difference.Id, difference.DefaultDecision)], DateTimeOffset.Now);
+        var differences = LibraryTransfer.Compare(current, copy.DatabasePath);
+        Assert.Equal(["Restore", "Restore"], differences.Select(d => d.Change));
+        Assert.False(LibraryTransfer.Detail(current, copy.DatabasePath, differences.Single(d => d.RecordId == contacts[0].ContactId)).CanUseIncoming);
+        Assert.Throws<InvalidOperationException>(() => LibraryTransfer.Merge(current, copy.DatabasePath, [.. differences.Select(d => new MergeChoice(d.Id, MergeDecision.UseIncoming))], DateTimeOffset.Now));
+        LibraryTransfer.Merge(current, copy.DatabasePath, [.. differences.Select(d => new MergeChoice(d.Id, d.DefaultDecision))], DateTimeOffset.Now);
         Assert.Null(current.GetContact(contacts[0].ContactId));
         Assert.Equal(0, current.CountContacts(new ContactQuery()));
+
+        var again = LibraryTransfer.Compare(current, copy.DatabasePath);
+        LibraryTransfer.Merge(current, copy.DatabasePath, [.. again.Select(d => new MergeChoice(d.Id, MergeDecision.RestoreAsNew))], DateTimeOffset.Now);
+        Assert.Equal(["Lee Ann", "Wong Kit"], current.QueryContacts(new ContactQuery()).Items.Select(c => c.Name).Order());
+        Assert.Empty(LibraryTransfer.Compare(current, copy.DatabasePath));
     }
 
     [Fact]
