@@ -46,7 +46,7 @@ public static class Dialogs
    ?(keyword.Length==0?TextCatalog.Get("还没有客户，点击“新建客户”继续。"):TextCatalog.Get("没有找到客户，可以修改搜索或新建客户。"))
    :TextCatalog.Get("选中一位客户再继续，或点击“新建客户”。");
    }
-   catch(Exception ex){Error(w,ex);}
+   catch(Exception ex){Error(w.IsVisible?w:owner,ex);}
   }
   void done()
   {

@@ -67,9 +67,9 @@ public partial class MainWindow : Window
                                $"{c.Action} · {labels.GetValueOrDefault(c.Kind, TextCatalog.Get("记录"))} · {c.ContactId}\n{TextCatalog.Get("Before")}:\n{c.Before}\n\n{TextCatalog.Get("Incoming")}:\n{c.After}")));
             };
             var previous = new Button { Content = TextCatalog.Get("Previous"), IsEnabled = false };
-            previous.Click += (_, _) => { reportOffset = Math.Max(0, reportOffset - pageSize); LoadReports(); };
+            previous.Click += (_, _) => { reportOffset = Math.Max(0, reportOffset - pageSize); LoadReports(); previous.IsEnabled = reportOffset > 0; };
             var next = new Button { Content = TextCatalog.Get("Next") };
-            next.Click += (_, _) => { if (reports.Items.Count == pageSize) { reportOffset += pageSize; LoadReports(); } };
+            next.Click += (_, _) => { if (reports.Items.Count == pageSize) { reportOffset += pageSize; LoadReports(); previous.IsEnabled = true; } };
             actions.Children.Add(previous); actions.Children.Add(next);
             actions.Children.Add(Dialogs.Button(TextCatalog.Get("Open comparison"), () =>
             {

@@ -176,7 +176,7 @@ public static class ActImportService
         Copy("Nickname", "SALUTATION");
         var customBirthday = Take("CUST_CBirthday_101103953"); var legacyBirthday = Take("BIRTHDATE");
         if (customBirthday.Length > 0 || legacyBirthday.Length > 0) fields["DateOfBirth"] = DateValue(p, customBirthday.Length > 0 ? customBirthday : legacyBirthday, "contact", source.Id, "DateOfBirth");
-        if (customBirthday.Length > 0 && legacyBirthday.Length > 0 && DateValue(p, customBirthday, "contact", source.Id, "DateOfBirth") != DateValue(p, legacyBirthday, "contact", source.Id, "BIRTHDATE")) Issue(p, "birthday-conflict", "contact", source.Id, "Birthday conflict; custom date used / 生日冲突，采用自定义主来源。C-Birthday：" + customBirthday + "；BIRTHDATE：" + legacyBirthday);
+        if (customBirthday.Length > 0 && legacyBirthday.Length > 0 && fields["DateOfBirth"] != DateValue(p, legacyBirthday, "contact", source.Id, "BIRTHDATE")) Issue(p, "birthday-conflict", "contact", source.Id, "Birthday conflict; custom date used / 生日冲突，采用自定义主来源。C-Birthday：" + customBirthday + "；BIRTHDATE：" + legacyBirthday);
         Copy("SpouseName", "USER1", "S-Name");
         Copy("Child1", "USER2"); Copy("Child2", "USER3"); Copy("Child3", "USER4"); Copy("Child4", "CUST_Child4_101126359");
         Copy("Father", "USER5"); Copy("Mother", "USER6");

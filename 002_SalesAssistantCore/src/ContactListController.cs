@@ -29,15 +29,20 @@ public sealed class ContactListController
         if (previous is not null)
         {
             var state = Current;
-            while (state.HasMore && state.Items.Count < previous.Count)
+            loadingMoreVersion = request;
+            try
             {
-                page = await fetch(key with { Offset = key.Offset + state.Items.Count });
-                if (request != version) return;
-                if (page.Items.Count == 0) { state.HasMore = false; break; }
-                state.Items.AddRange(page.Items);
-                state.HasMore = page.HasMore;
-                state.TotalCount = page.TotalCount;
+                while (state.HasMore && state.Items.Count < previous.Count)
+                {
+                    page = await fetch(key with { Offset = key.Offset + state.Items.Count });
+                    if (request != version) return;
+                    if (page.Items.Count == 0) { state.HasMore = false; break; }
+                    state.Items.AddRange(page.Items);
+                    state.HasMore = page.HasMore;
+                    state.TotalCount = page.TotalCount;
+                }
             }
+            finally { if (loadingMoreVersion == request) loadingMoreVersion = -1; }
             state.ScrollOffset = previous.Scroll;
             state.SelectedFileNo = previous.Selected;
         }
@@ -77,7 +82,7 @@ public sealed class ContactListController
                 var page = await fetch(filter with { Offset = state.Items.Count });
                 if (request != version) return;
                 state.Items.AddRange(page.Items);
-                state.HasMore = page.HasMore;
+                state.HasMore = page.HasMore && page.Items.Count > 0;
             }
             state.ScrollOffset = position;
             state.SelectedFileNo = selected;

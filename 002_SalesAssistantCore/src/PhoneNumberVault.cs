@@ -11,7 +11,7 @@ internal static class FileNumberWatermark {
     }
     internal static (BigInteger Value,int Width) Read(SqliteConnection c,SqliteTransaction? tx){
         using var command=Database.Command(c,tx,"SELECT value,width FROM file_number_watermark WHERE singleton=1");using var reader=command.ExecuteReader();
-        bool invalid=!reader.Read()||!System.Text.RegularExpressions.Regex.IsMatch(reader.GetString(0),"^[0-9]{1,64}$")||!BigInteger.TryParse(reader.GetString(0),out var value);
+        var value=BigInteger.Zero;bool invalid=!reader.Read()||!System.Text.RegularExpressions.Regex.IsMatch(reader.GetString(0),"^[0-9]{1,64}$")||!BigInteger.TryParse(reader.GetString(0),out value);
         if(!invalid){int width=reader.GetInt32(1);invalid=width<5||width>64;}
         if(invalid)throw new InvalidDataException("Invalid File No watermark.");return (value,reader.GetInt32(1));
     }

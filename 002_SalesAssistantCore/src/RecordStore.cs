@@ -39,7 +39,10 @@ public sealed class RecordStore
         using var tx = c.BeginTransaction();
         RequireContact(c, tx, entry.ContactId);
         // Concurrent edit guard using the last-seen timestamp.
-        RequireCurrent(Database.Read(c, tx, Kind(entry.Kind), entry.Id), entry.ContactId, entry.UpdatedAt);
+        var existing = Database.Read(c, tx, Kind(entry.Kind), entry.Id);
+        RequireCurrent(existing, entry.ContactId, entry.UpdatedAt);
+        if (existing is not null && now.UtcTicks <= existing.Modified)
+            now = new DateTimeOffset(existing.Modified, TimeSpan.Zero).AddTicks(1);
         entry.UpdatedAt = now;
         Database.Put(c, tx, Database.Pack(Kind(entry.Kind), entry.Id, entry.ContactId, entry, now));
         tx.Commit();

@@ -186,7 +186,8 @@ public sealed class ContactStoreTests : IDisposable
     public async Task ListControllerLoadsMore()
     {
         foreach (var n in new[] { 1, 2, 3 }) Save("C" + n, "P" + n);
-        var lists = new ContactListController(query => Task.FromResult(store.QueryContacts(query)));
+        TaskCompletionSource? hold = null;
+        var lists = new ContactListController(async query => { if (query.Offset > 0 && hold is not null) await hold.Task; return store.QueryContacts(query); });
 
         await lists.LoadAsync(new ContactQuery(Limit: 2));
         Assert.Equal(2, lists.Current.Items.Count);
@@ -195,5 +196,14 @@ public sealed class ContactStoreTests : IDisposable
         Assert.Equal(["P1", "P2", "P3"], lists.Current.Items.Select(c => c.FileNo));
         Assert.False(lists.Current.HasMore);
         Assert.Equal(3, lists.Current.TotalCount);
+
+        // Coming back to the filter restores its three rows; a load-more meanwhile adds none twice.
+        await lists.LoadAsync(new ContactQuery(Descending: true));
+        hold = new();
+        var restoring = lists.LoadAsync(new ContactQuery(Limit: 2));
+        var more = lists.LoadMoreAsync();
+        hold.SetResult();
+        await Task.WhenAll(restoring, more);
+        Assert.Equal(["P1", "P2", "P3"], lists.Current.Items.Select(c => c.FileNo));
     }
 }

@@ -41,12 +41,15 @@ public sealed class RecordStoreTests : IDisposable
     }
 
     [Fact]
-    public void StaleRecordEditIsRefused()
+    public void StaleRecordEditIsRefusedAndAnEditAlwaysGetsANewerStamp()
     {
         var note = records.SaveRecord(new JournalEntry { ContactId = contactId, Subject = "A" }, DateTimeOffset.Now);
         var copy = records.GetRecord(contactId, note.Id, RecordKind.Note)!;
         records.SaveRecord(note, DateTimeOffset.Now.AddSeconds(1));
         Assert.Throws<InvalidOperationException>(() => records.SaveRecord(copy, DateTimeOffset.Now.AddSeconds(2)));
+
+        var behind = records.SaveRecord(records.GetRecord(contactId, note.Id, RecordKind.Note)!, DateTimeOffset.Now.AddMinutes(-5));
+        Assert.True(behind.UpdatedAt > note.UpdatedAt);
     }
 
     [Fact]
