@@ -115,8 +115,8 @@ public sealed class UpdateEngine
                     if (File.Exists(live)) throw new IOException("Deleted file still exists: " + file.Path);
                 } else RequireHash(live, file.NewHash);
             }
-            foreach (var baseline in manifest.TargetFiles) {
-                RequireHash(DeploymentPaths.Resolve(root, baseline.Path), baseline.Hash);
+            foreach (var target in manifest.TargetFiles) {
+                RequireHash(DeploymentPaths.Resolve(root, target.Path), target.Hash);
             }
             if (ReadBuild(DeploymentPaths.Resolve(root, "app-build.json")) != manifest.ToBuild)
                 throw new InvalidDataException("The installed build does not match the target.");
@@ -192,9 +192,9 @@ public sealed class UpdateEngine
         var expected = new HashSet<string>(StringComparer.Ordinal) { "manifest.json", "manifest.sig" };
         foreach (UpdateFile file in manifest.Files) {
             if (file.NewHash == null) continue;
-            string snapshotPath = "files/" + file.Path;
-            expected.Add(snapshotPath);
-            using Stream input = zip.GetEntry(snapshotPath)?.Open() ?? throw new InvalidDataException("Missing payload: " + file.Path);
+            string entryName = "files/" + file.Path;
+            expected.Add(entryName);
+            using Stream input = zip.GetEntry(entryName)?.Open() ?? throw new InvalidDataException("Missing payload: " + file.Path);
             if (!Convert.ToHexString(SHA256.HashData(input)).Equals(file.NewHash, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Payload hash mismatch: " + file.Path);
         }
@@ -283,8 +283,7 @@ public sealed class UpdateEngine
 
     private static string ReadBuild(string path) {
         if (new FileInfo(path).Length > 16 * 1024) throw new InvalidDataException("Invalid build metadata.");
-        byte[] bytes = File.ReadAllBytes(path);
-        return ReadBuild(bytes);
+        return ReadBuild(File.ReadAllBytes(path));
     }
 
     private static string ReadBuild(byte[] bytes) {
