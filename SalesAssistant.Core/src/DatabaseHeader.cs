@@ -19,7 +19,7 @@ public sealed record DatabaseHeader(string Id,string Purpose,string? Proof=null,
  public static DatabaseHeader? ReadHeader(string path){using var c=OpenHeader(path);return Read(c);}
  internal static SqliteConnection OpenHeader(string path)
  {var builder=new SqliteConnectionStringBuilder{DataSource=Path.GetFullPath(path),Mode=SqliteOpenMode.ReadOnly,Pooling=false,DefaultTimeout=1};var c=new SqliteConnection(builder.ToString());
- try{c.Open();DatabaseObservation.Opened?.Invoke(c);using var cmd=c.CreateCommand();cmd.CommandText="PRAGMA application_id";if(Convert.ToInt32(cmd.ExecuteScalar())!=0x43535131)throw new InvalidDataException("Not a CRM database.");return c;}
+ try{c.Open();DatabaseObservation.Opened?.Invoke(c);using var cmd=c.CreateCommand();cmd.CommandText="PRAGMA application_id";if(Convert.ToInt32(cmd.ExecuteScalar())!=Database.ApplicationId)throw new InvalidDataException("Not a CRM database.");return c;}
  catch{c.Dispose();throw;}}
  internal static void Write(SqliteConnection c,SqliteTransaction? tx,DatabaseHeader header)
  {Database.Execute(c,tx,"CREATE TABLE IF NOT EXISTS database_identity(slot INTEGER PRIMARY KEY CHECK(slot=1),json TEXT NOT NULL)");Database.Execute(c,tx,"INSERT INTO database_identity(slot,json) VALUES(1,$j) ON CONFLICT(slot) DO UPDATE SET json=excluded.json",("$j",JsonSerializer.Serialize(header)));
