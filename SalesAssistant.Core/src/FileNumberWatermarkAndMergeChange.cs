@@ -26,8 +26,8 @@ internal static class FileNumberWatermark {
     }
     internal static void Merge(SqliteConnection source,SqliteConnection target,SqliteTransaction tx,SqliteTransaction? sourceTx=null){
         if(Database.Version(source,sourceTx)<3)return;
-        var a=Read(source,sourceTx);var b=Read(target,tx);
-        Database.Execute(target,tx,"UPDATE file_number_watermark SET value=$v,width=$w WHERE singleton=1",("$v",BigInteger.Max(a.Value,b.Value).ToString()),("$w",Math.Max(a.Width,b.Width)));
+        var incoming=Read(source,sourceTx);var current=Read(target,tx);
+        Database.Execute(target,tx,"UPDATE file_number_watermark SET value=$v,width=$w WHERE singleton=1",("$v",BigInteger.Max(incoming.Value,current.Value).ToString()),("$w",Math.Max(incoming.Width,current.Width)));
     }
 }
 public sealed record MergeChange(string Kind,string Id,string ContactId,string Action,string Before,string After);
