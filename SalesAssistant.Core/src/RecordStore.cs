@@ -18,9 +18,9 @@ public sealed class RecordStore
 
     private static string Kind(RecordKind kind) => kind == RecordKind.History ? "history" : "note";
 
-    private static void RequireContact(SqliteConnection c, SqliteTransaction tx, string fileNo)
+    private static void RequireContact(SqliteConnection c, SqliteTransaction tx, string contactId)
     {
-        if (!ContactExists(c, tx, fileNo)) throw new InvalidOperationException(TextCatalog.Get("请先保存客户资料。"));
+        if (!ContactExists(c, tx, contactId)) throw new InvalidOperationException(TextCatalog.Get("请先保存客户资料。"));
     }
 
     private static bool ContactExists(SqliteConnection c, SqliteTransaction? tx, string id)
@@ -107,12 +107,12 @@ public sealed class RecordStore
         return meeting;
     }
 
-    private static void RequireCurrent(Entity? existing, string fileNo, DateTimeOffset updatedAt)
+    private static void RequireCurrent(Entity? existing, string contactId, DateTimeOffset updatedAt)
     {
         if (existing is null) return;
         if (existing.Deleted is not null)
             throw new InvalidOperationException(TextCatalog.Get("该记录已删除，请关闭编辑窗口。"));
-        if (existing.ContactId != fileNo)
+        if (existing.ContactId != contactId)
             throw new InvalidOperationException(TextCatalog.Get("记录不能转移到另一位客户。"));
         if (existing.Modified != updatedAt.UtcTicks)
             throw new InvalidOperationException(TextCatalog.Get("该记录已有更新，请重新打开后修改。"));
@@ -153,7 +153,7 @@ public sealed class RecordStore
         return rows;
     }
 
-    public List<Meeting> ContactMeetings(string fileNo, bool includeCompleted = true, bool summaryOnly = false) => ReadMeetings(summaryOnly, "e.file_no=$f" + (includeCompleted ? "" : " AND COALESCE(json_extract(e.json,'$.IsCompleted'),0)=0"), ("$f", fileNo));
+    public List<Meeting> ContactMeetings(string contactId, bool includeCompleted = true, bool summaryOnly = false) => ReadMeetings(summaryOnly, "e.file_no=$f" + (includeCompleted ? "" : " AND COALESCE(json_extract(e.json,'$.IsCompleted'),0)=0"), ("$f", contactId));
     public List<Meeting> ListPendingMeetings(bool summaryOnly = false) => ReadMeetings(summaryOnly, "COALESCE(json_extract(e.json,'$.IsCompleted'),0)=0");
 
     private List<Meeting> ReadMeetings(bool summaryOnly, string where, params (string, object?)[] args)
