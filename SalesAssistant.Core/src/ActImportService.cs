@@ -135,12 +135,12 @@ public static class ActImportService
         foreach (var source in Checked(snapshot.Contacts.OrderBy(c => c.Id, StringComparer.OrdinalIgnoreCase), cancellationToken))
         {
             Preserve(plan, "contact", source.Id, [source.Id], source.Fields, source);
-            var ack = Value(source.Fields, "CUST_FileNo_101103203", "FileNo").Trim();
-            var target = MapContact(plan, source, StableId(snapshot.SourceId, "contact", source.Id), numbers[source.Id], duplicates.Contains(ack));
+            var originalFileNo = Value(source.Fields, "CUST_FileNo_101103203", "FileNo").Trim();
+            var target = MapContact(plan, source, StableId(snapshot.SourceId, "contact", source.Id), numbers[source.Id], duplicates.Contains(originalFileNo));
             contacts.Add(source.Id, target);
             plan.Contacts.Add(target);
             plan.CategoryMemberships[target.ContactId] = target.Categories.ToList();
-            plan.Mappings.Add(new() { SourceKind = "contact", SourceId = source.Id, SourceContactId = source.Id, TargetKind = "contact", TargetId = target.ContactId, OriginalFileNo = ack, AssignedFileNo = target.FileNo });
+            plan.Mappings.Add(new() { SourceKind = "contact", SourceId = source.Id, SourceContactId = source.Id, TargetKind = "contact", TargetId = target.ContactId, OriginalFileNo = originalFileNo, AssignedFileNo = target.FileNo });
         }
 
         foreach (var note in Checked(snapshot.Notes, cancellationToken)) MapJournal(plan, snapshot.SourceId, note, "note", contacts, decodeText);
