@@ -318,7 +318,7 @@ public static class ActImportService
             return;
         }
         var reviewReason = Value(source.Fields, "ACT_IMPORT_REVIEW_REASON");
-        var reviewActivity = !source.IsRecurring && source.Status == default(ActActivityStatus) && reviewReason.Length > 0;
+        var reviewActivity = !source.IsRecurring && source.Status == ActActivityStatus.Unknown && reviewReason.Length > 0;
         if (reviewActivity) Issue(p, "review-activity", "activity", source.Id, "Activity needs timezone review; original state archived as a Note / 活动时区待核对，原始状态完整归档为笔记。");
         else if (source.Status is not ActActivityStatus.Pending and not ActActivityStatus.Completed)
         {
