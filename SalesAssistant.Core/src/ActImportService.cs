@@ -284,9 +284,9 @@ public static class ActImportService
         Preserve(p, kind, source.Id, source.ContactIds, source.Fields, source);
         var associations = Associated(p, source, kind, contacts);
         var timeKey = kind == "note" ? "DISPLAYDATE" : "STARTTIME";
-        var times = ReadTime(p, source, kind, timeKey, out var occurred);
-        var texts = Decode(p, source, kind, kind == "note" ? "NOTETEXT" : "DETAILS", decode, out var detail);
-        if (!times || !texts) return;
+        var timeRead = ReadTime(p, source, kind, timeKey, out var occurred);
+        var textDecoded = Decode(p, source, kind, kind == "note" ? "NOTETEXT" : "DETAILS", decode, out var detail);
+        if (!timeRead || !textDecoded) return;
         var text = detail;
         var subject = kind == "note" ? detail : Value(source.Fields, "REGARDING");
         if (kind == "history") { var attrs = Attributes(source, "DETAILS", "REGARDING"); if (attrs.Length > 0) text += (text.Length > 0 ? "\n\n" : "") + "[原 ACT History / Original ACT History]\n" + attrs; }
@@ -329,9 +329,9 @@ public static class ActImportService
         }
         var associations = Associated(p, source, "activity", contacts);
         var archived = source.IsRecurring || reviewActivity;
-        var times = ReadTime(p, source, "activity", "STARTTIME", out var time, allDay: source.IsAllDay && !archived);
-        var texts = Decode(p, source, "activity", "DETAILS", decode, out var details);
-        if (!times || !texts) return;
+        var timeRead = ReadTime(p, source, "activity", "STARTTIME", out var time, allDay: source.IsAllDay && !archived);
+        var textDecoded = Decode(p, source, "activity", "DETAILS", decode, out var details);
+        if (!timeRead || !textDecoded) return;
         var subject = Value(source.Fields, "REGARDING");
         var attrs = Attributes(source, "DETAILS");
         var title = reviewActivity ? "[原 ACT 待核对活动 / Original ACT activity for review]" : source.IsRecurring ? "[原 ACT 循环活动 / Original ACT recurring activity]" : "[原 ACT 活动 / Original ACT activity]";
