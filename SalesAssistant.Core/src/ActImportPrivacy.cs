@@ -258,7 +258,7 @@ internal static class ActImportPrivacy
                 .Where(i => i.ContactId.Length == 0 && i.SourceKind == "activity" && i.Code is "unassociated-activity" or "deleted-activity")
                 .Select(i => i.SourceId)
                 .ToArray();
-            var completeFolderCoverage = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var confirmedUnassociated = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             using (
                 var command = Database.Command(
                     c,
@@ -270,8 +270,8 @@ internal static class ActImportPrivacy
             )
             using (var reader = command.ExecuteReader())
                 while (reader.Read())
-                    completeFolderCoverage.Add(reader.GetString(0));
-            if (report.Issues.Any(i => i is null || (!known.Contains(i.ContactId) && !SafeGlobalIssue(i, completeFolderCoverage))))
+                    confirmedUnassociated.Add(reader.GetString(0));
+            if (report.Issues.Any(i => i is null || (!known.Contains(i.ContactId) && !SafeGlobalIssue(i, confirmedUnassociated))))
                 throw Uncertain();
             report.Issues.RemoveAll(i => targets.Contains(i.ContactId));
             report.Mappings.RemoveAll(m => targets.Contains(m.TargetId) || removed.Contains(m.SourceContactId));
