@@ -22,18 +22,18 @@ public sealed class ContactStore
         var next = Normalize(name);
         var collision = Database.Read(c, t, "category", next);
         if (next != id && collision != null && collision.Deleted == null) throw new ArgumentException("This category already exists.");
-        var changes = CategoryStamp(c, t, id, next, now);
+        var stamp = CategoryStamp(c, t, id, next, now);
         var renamed = new Category(next, name);
-        Database.Put(c, t, Database.Pack("category", next, "", renamed, changes));
+        Database.Put(c, t, Database.Pack("category", next, "", renamed, stamp));
         if (next != id)
         {
             foreach (var page in CategoryMemberships(c, t, id))
                 foreach (var membership in page)
                 {
-                    Database.Put(c, t, Database.Pack("membership", membership.ContactId + "|" + next, membership.ContactId, next, changes));
-                    Database.Put(c, t, membership with { Deleted = changes.UtcTicks });
+                    Database.Put(c, t, Database.Pack("membership", membership.ContactId + "|" + next, membership.ContactId, next, stamp));
+                    Database.Put(c, t, membership with { Deleted = stamp.UtcTicks });
                 }
-            Database.Put(c, t, old with { Deleted = changes.UtcTicks });
+            Database.Put(c, t, old with { Deleted = stamp.UtcTicks });
         }
         t.Commit();
         return renamed;
@@ -150,9 +150,9 @@ public sealed class ContactStore
         using var t = c.BeginTransaction();
         var current = Database.Read(c, t, "category", id);
         if (current is { Deleted: null }) return Database.Unpack<Category>(current);
-        var changes = new DateTimeOffset(Math.Max(DateTimeOffset.UtcNow.UtcTicks, (current?.Version ?? 0) + 1), TimeSpan.Zero);
+        var stamp = new DateTimeOffset(Math.Max(DateTimeOffset.UtcNow.UtcTicks, (current?.Version ?? 0) + 1), TimeSpan.Zero);
         var category = new Category(id, name);
-        Database.Put(c, t, Database.Pack("category", id, "", category, changes));
+        Database.Put(c, t, Database.Pack("category", id, "", category, stamp));
         t.Commit();
         return category;
     }
