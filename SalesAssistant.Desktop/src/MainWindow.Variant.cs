@@ -114,9 +114,9 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 	public void ChangeLanguage(string language)
 	{
 		string selectedCategory = (FilterCategory.SelectedItem as Category)?.Id;
-		string language2 = (language == "zh") ? "zh" : "en";
+		string newLanguage = (language == "zh") ? "zh" : "en";
 		string previousLanguage = Preferences.Current.Language;
-		Preferences.Current.Language = language2;
+		Preferences.Current.Language = newLanguage;
 		try
 		{
 			Preferences.Save();
@@ -126,7 +126,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 			Preferences.Current.Language = previousLanguage;
 			throw;
 		}
-		TextCatalog.Language = language2;
+		TextCatalog.Language = newLanguage;
 		loading = true;
 		try
 		{
@@ -167,7 +167,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 			ListCount.Text = $"{lists.Current.TotalCount} {TextCatalog.Get("contacts")}";
 			InitializeContactFilters();
 			object selected = (RecordsGrid.SelectedItem as PreviewRow)?.Value;
-			double recordOffset = FindVisual<ScrollViewer>(RecordsGrid)?.VerticalOffset ?? 0.0;
+			double offset = FindVisual<ScrollViewer>(RecordsGrid)?.VerticalOffset ?? 0.0;
 			RefreshRecords();
 			if (selected != null)
 			{
@@ -177,7 +177,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 			}
 			Dispatcher.BeginInvoke((Action)delegate
 			{
-				FindVisual<ScrollViewer>(RecordsGrid)?.ScrollToVerticalOffset(recordOffset);
+				FindVisual<ScrollViewer>(RecordsGrid)?.ScrollToVerticalOffset(offset);
 			}, Array.Empty<object>());
 			calendar?.RefreshLanguage();
 			if (reminderWindow != null)
@@ -311,10 +311,10 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 
 	private void UpdateContactMenu()
 	{
-		int check = ListGrid.SelectedItems.Count;
-		OpenContactMenu.IsEnabled = (ListMeetingMenu.IsEnabled = check == 1);
-		DeleteContactsMenu.IsEnabled = check > 0;
-		DeleteContactsMenu.Header = TextCatalog.Get((check > 1) ? "\uff08删除所选客户\uff09" : "\uff08删除客户\uff09");
+		int count = ListGrid.SelectedItems.Count;
+		OpenContactMenu.IsEnabled = (ListMeetingMenu.IsEnabled = count == 1);
+		DeleteContactsMenu.IsEnabled = count > 0;
+		DeleteContactsMenu.Header = TextCatalog.Get((count > 1) ? "\uff08删除所选客户\uff09" : "\uff08删除客户\uff09");
 	}
 
 	private void ContactMenuOpening(object s, ContextMenuEventArgs e)
