@@ -373,7 +373,7 @@ public partial class MainWindow : Window
                     Margin = new Thickness(0, 4, 0, 4)
                 };
                 Button delete = Dialogs.Button(TextCatalog.Get("Delete"), () => Delete(category));
-                delete.Foreground = (Brush)WpfBrushes.Firebrick;
+                delete.Foreground = WpfBrushes.Firebrick;
                 DockPanel.SetDock(delete, Dock.Right);
                 row.Children.Add(delete);
                 Button rename = Dialogs.Button(TextCatalog.Get("Rename"), () => Rename(category));

@@ -216,16 +216,16 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 			TextWrapping = TextWrapping.Wrap
 		});
 		DateTimeOffset backup = Preferences.Current.Backups.GetValueOrDefault(Path.GetFullPath(LibraryPath));
-		((Panel)panel).Children.Add((UIElement)new TextBlock
+		panel.Children.Add(new TextBlock
 		{
 			Text = ((backup != default(DateTimeOffset)) ? (TextCatalog.Get("Last backup: ") + backup.ToLocalTime().ToString("yyyy-MM-dd HH:mm")) : TextCatalog.Get("No backup recorded")),
 			Margin = new Thickness(0.0, 12.0, 0.0, 0.0)
 		});
-		((Panel)buttons).Children.Add((UIElement)Dialogs.Button(TextCatalog.Get("Open Database Folder"), delegate
+		buttons.Children.Add(Dialogs.Button(TextCatalog.Get("Open Database Folder"), delegate
 		{
 			OpenLocal(Path.GetDirectoryName(LibraryPath));
 		}));
-		((Panel)buttons).Children.Add((UIElement)Dialogs.Button(TextCatalog.Get("Back Up Now"), delegate
+		buttons.Children.Add(Dialogs.Button(TextCatalog.Get("Back Up Now"), delegate
 		{
 			dialog.Close();
 			if (LeaveCurrent())
@@ -233,11 +233,11 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 				BackUpLibrary(this);
 			}
 		}));
-		((Panel)buttons).Children.Add((UIElement)Dialogs.Button(TextCatalog.Get("Block network access guide"), delegate
+		buttons.Children.Add(Dialogs.Button(TextCatalog.Get("Block network access guide"), delegate
 		{
 			OpenDocument("\u7981\u6b62\u8f6f\u4ef6\u8054\u7f51\u6559\u7a0b.md");
 		}));
-		((Panel)buttons).Children.Add((UIElement)Dialogs.Button(TextCatalog.Get("Close"), delegate
+		buttons.Children.Add(Dialogs.Button(TextCatalog.Get("Close"), delegate
 		{
 			dialog.Close();
 		}));
@@ -461,8 +461,8 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 		});
 		button.Name = "SaveDataNow";
 		button.HorizontalContentAlignment = HorizontalAlignment.Left;
-		((Panel)stack).Children.Add(button);
-		((Panel)stack).Children.Add((UIElement)new TextBlock
+		stack.Children.Add(button);
+		stack.Children.Add(new TextBlock
 		{
 			Text = TextCatalog.Get("Save changes to the database you are using. No extra copy is created."),
 			TextWrapping = TextWrapping.Wrap,
@@ -474,14 +474,14 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 		});
 		saveElsewhere.Name = "BackupElsewhere";
 		saveElsewhere.HorizontalContentAlignment = HorizontalAlignment.Left;
-		((Panel)stack).Children.Add(saveElsewhere);
-		((Panel)stack).Children.Add((UIElement)new TextBlock
+		stack.Children.Add(saveElsewhere);
+		stack.Children.Add(new TextBlock
 		{
 			Text = TextCatalog.Get("Keep a copy on a USB drive, external drive, or a folder you choose."),
 			TextWrapping = TextWrapping.Wrap,
 			Margin = new Thickness(12.0, 0.0, 12.0, 0.0)
 		});
-		((Panel)stack).Children.Add((UIElement)feedback);
+		stack.Children.Add(feedback);
 		dialog.ShowDialog();
 	}
 
