@@ -234,7 +234,7 @@ public partial class MainWindow
         {
             if (keys[i] is not { } key) continue;
             FrameworkElement editor = i == 1 ? Sex(key) : i == 3 ? Date(key) : Input(key, false);
-            AutomationProperties.SetName(editor, CustomFieldName(key));
+            AutomationProperties.SetName(editor, FieldLabel(key));
             if (editor is TextBox) RegisterName("Family_" + key, editor);
             editor.Margin = new Thickness(2, 0, 2, 0);
             cells[i + 1] = editor;
@@ -317,7 +317,7 @@ public partial class MainWindow
     /// Builds a "person / field" label. A positive child number takes priority; otherwise a Spouse,
     /// Father or Mother prefix is used. Other keys use their profile label, or the key itself.
     /// </summary>
-    static string CustomFieldName(string key)
+    static string FieldLabel(string key)
     {
         int n = ChildFields.Number(key);
         string p = n > 0 ? "Child " + n : key.StartsWith("Spouse", StringComparison.Ordinal) ? "Spouse" : key.StartsWith("Father", StringComparison.Ordinal) ? "Father" : key.StartsWith("Mother", StringComparison.Ordinal) ? "Mother" : "";

@@ -487,10 +487,10 @@ public partial class MainWindow
     {
         if (current == null) return "";
         var fields = new List<string> { SalesAssistant.Core.TextCatalog.Get("File No") + ": " + LicenseRuntime.DraftValue(FileNumber.Text) };
-        foreach (var pair in inputs) fields.Add(CustomFieldName(pair.Key) + ": " + LicenseRuntime.DraftValue(pair.Value.Text));
+        foreach (var pair in inputs) fields.Add(FieldLabel(pair.Key) + ": " + LicenseRuntime.DraftValue(pair.Value.Text));
         // Dates use RawText, the text as typed.
-        foreach (var pair in dates) fields.Add(CustomFieldName(pair.Key) + ": " + LicenseRuntime.DraftValue(pair.Value.RawText));
-        foreach (var pair in sexes) fields.Add(CustomFieldName(pair.Key) + ": " + LicenseRuntime.DraftValue(Convert.ToString(pair.Value.SelectedItem) ?? ""));
+        foreach (var pair in dates) fields.Add(FieldLabel(pair.Key) + ": " + LicenseRuntime.DraftValue(pair.Value.RawText));
+        foreach (var pair in sexes) fields.Add(FieldLabel(pair.Key) + ": " + LicenseRuntime.DraftValue(Convert.ToString(pair.Value.SelectedItem) ?? ""));
         fields.Add(SalesAssistant.Core.TextCatalog.Get("Assistant Service") + ": " + LicenseRuntime.DraftValue(string.Join(", ", draftCategories)));
         return string.Join(Environment.NewLine, fields);
     }
