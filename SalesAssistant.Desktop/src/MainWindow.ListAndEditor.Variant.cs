@@ -269,12 +269,12 @@ public partial class MainWindow : Window
         return true;
     }
 
-    private bool OpenContact(string fileNo)
+    private bool OpenContact(string contactId)
     {
         if (!LeaveCurrent()) return false;
         try
         {
-            var contact = contacts.GetContact(fileNo);
+            var contact = contacts.GetContact(contactId);
             if (contact == null) return false;
             FillContact(contact);
             ShowPanel(DetailPanel);

@@ -477,13 +477,13 @@ public partial class MainWindow : Window
 		return true;
 	}
 
-	private bool OpenContact(string fileNo)
+	private bool OpenContact(string contactId)
 	{
 		if(!LeaveCurrent())return false;
 		try
 		{
 			// Returns false when the id no longer exists, leaving the current view as it is.
-			if(contacts.GetContact(fileNo) is not {} contact)return false;
+			if(contacts.GetContact(contactId) is not {} contact)return false;
 			FillContact(contact);ShowPanel(DetailPanel);return true;
 		}
 		catch(Exception ex){ Dialogs.Error(this,ex);return false; }
