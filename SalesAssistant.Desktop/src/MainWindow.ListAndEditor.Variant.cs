@@ -383,13 +383,13 @@ public partial class MainWindow : Window
 
     private void AddCategoryClick(object sender, RoutedEventArgs e)
     {
-        if (current == null || CategorySelect.SelectedItem is not Category cat || cat.Id.Length == 0 || draftCategories.Any(n => ContactStoreName(n) == cat.Id)) return;
+        if (current == null || CategorySelect.SelectedItem is not Category cat || cat.Id.Length == 0 || draftCategories.Any(n => CategoryId(n) == cat.Id)) return;
         draftCategories.Add(cat.Name);
         RenderCategories();
         SetDirty(true);
     }
 
-    private static string ContactStoreName(string name) => name.Trim().Normalize(System.Text.NormalizationForm.FormKC).ToLowerInvariant();
+    private static string CategoryId(string name) => name.Trim().Normalize(System.Text.NormalizationForm.FormKC).ToLowerInvariant();
 
     private void CreateCategoryClick(object sender, RoutedEventArgs e)
     {

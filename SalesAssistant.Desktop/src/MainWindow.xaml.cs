@@ -603,7 +603,7 @@ public partial class MainWindow : Window
 	{
 		// Category Ids are compared with the normalized form of draft names, so " VIP " and "vip"
 		// count as the same category.
-		if(current is null||CategorySelect.SelectedItem is not Category category||category.Id.Length==0||draftCategories.Any(n=>ContactStoreName(n)==category.Id))return;
+		if(current is null||CategorySelect.SelectedItem is not Category category||category.Id.Length==0||draftCategories.Any(n=>CategoryId(n)==category.Id))return;
 		draftCategories.Add(category.Name);
 		RenderCategories();
 		SetDirty(true);
@@ -612,7 +612,7 @@ public partial class MainWindow : Window
 	/// <summary>
 	/// Trims, applies NFKC normalization, then lowercases, e.g. " Vip " gives "vip".
 	/// </summary>
-	private static string ContactStoreName(string name)=>name.Trim().Normalize(System.Text.NormalizationForm.FormKC).ToLowerInvariant();
+	private static string CategoryId(string name)=>name.Trim().Normalize(System.Text.NormalizationForm.FormKC).ToLowerInvariant();
 
 	private void CreateCategoryClick(object sender,RoutedEventArgs e)
 	{
