@@ -219,12 +219,12 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
     {
         try
         {
-            var current = this.current?.ContactId;
+            var currentId = current?.ContactId;
             // The open contact is cleared only if it no longer exists in the store, which drops
             // its detail view, dirty flag and pending creation.
-            if (!string.IsNullOrEmpty(current) && contacts.GetContact(current) == null)
+            if (!string.IsNullOrEmpty(currentId) && contacts.GetContact(currentId) == null)
             {
-                this.current = null;
+                current = null;
                 SetDirty(false);
                 ClearPendingCreation();
                 DeleteContactButton.IsEnabled = false;
