@@ -19,7 +19,7 @@ using TextBlock = System.Windows.Controls.TextBlock;
 
 namespace SalesAssistant.Desktop;
 
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window
 {
 	private readonly DatabaseCopyDiscovery copyDiscovery = new DatabaseCopyDiscovery();
 

@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace SalesAssistant.Desktop;
-public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+public partial class MainWindow : System.Windows.Window
 {
     /// <summary>
     /// Stores the language preference first, then re-translates every visible surface while keeping
@@ -61,12 +61,12 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             InitializeContactFilters();
             // The selected row and scroll offset are captured before RefreshRecords replaces the
             // rows.
-            var selected = (RecordsGrid.SelectedItem as MainWindow.PreviewRow)?.Value;
+            var selected = (RecordsGrid.SelectedItem as PreviewRow)?.Value;
             var offset = FindVisual<System.Windows.Controls.ScrollViewer>(RecordsGrid)?.VerticalOffset ?? 0;
             RefreshRecords();
             // The rows are new objects, so the old selection is matched by type and Id, either a
             // journal summary or a meeting.
-            if (selected != null) RecordsGrid.SelectedItem = RecordsGrid.Items.Cast<MainWindow.PreviewRow>().FirstOrDefault(r => (r.Value is SalesAssistant.Core.JournalSummary journal && selected is SalesAssistant.Core.JournalSummary selectedJournal && journal.Id == selectedJournal.Id) || (r.Value is SalesAssistant.Core.Meeting meeting && selected is SalesAssistant.Core.Meeting selectedMeeting && meeting.Id == selectedMeeting.Id));
+            if (selected != null) RecordsGrid.SelectedItem = RecordsGrid.Items.Cast<PreviewRow>().FirstOrDefault(r => (r.Value is SalesAssistant.Core.JournalSummary journal && selected is SalesAssistant.Core.JournalSummary selectedJournal && journal.Id == selectedJournal.Id) || (r.Value is SalesAssistant.Core.Meeting meeting && selected is SalesAssistant.Core.Meeting selectedMeeting && meeting.Id == selectedMeeting.Id));
             // The scroll is restored later through the dispatcher, after the grid has laid out its
             // new rows.
             Dispatcher.BeginInvoke(() => FindVisual<System.Windows.Controls.ScrollViewer>(RecordsGrid)?.ScrollToVerticalOffset(offset));
