@@ -366,7 +366,6 @@ public partial class MainWindow : System.Windows.Window
                     (int)System.Math.Floor(bounds.Height), 0x0010 | 0x0004);
         }
         finally { screenAdjusting = false; }
-        return;
     }
 
     /// <summary>

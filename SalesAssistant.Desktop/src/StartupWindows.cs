@@ -64,12 +64,12 @@ public static class AboutDialog
     }
     private static void AddDetail(Panel form, string label, string value)
     {
-        var row = new Grid { Margin = new Thickness(0, 4, 0, 4) }; var grid = row;
+        var grid = new Grid { Margin = new Thickness(0, 4, 0, 4) };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(120) });
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         grid.Children.Add(new TextBlock { Text = label, VerticalAlignment = System.Windows.VerticalAlignment.Center });
         var detail = new TextBox { Text = value, IsReadOnly = true, BorderThickness = new Thickness(0), Background = System.Windows.Media.Brushes.Transparent, Padding = new Thickness(2), TextWrapping = TextWrapping.Wrap };
-        Grid.SetColumn(detail, 1); grid.Children.Add(detail); form.Children.Add(row);
+        Grid.SetColumn(detail, 1); grid.Children.Add(detail); form.Children.Add(grid);
     }
     public static Window CreateNotices(Window owner)
     {
