@@ -6,10 +6,9 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using SalesAssistant.Core;
 using WpfButton = System.Windows.Controls.Button;
-using WpfClipboard = System.Windows.Clipboard;
-using WpfSelection = System.Windows.Controls.Primitives.Selector;
 using WpfTextBox = System.Windows.Controls.TextBox;
 
 namespace SalesAssistant.Desktop;
@@ -174,7 +173,7 @@ public static class Dialogs
   window.ContentRendered+=(_,_)=>tracking=true;
   form.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent,new TextChangedEventHandler((_,_)=>{if(tracking)changed=true;}));
   form.AddHandler(DatePicker.SelectedDateChangedEvent,new EventHandler<SelectionChangedEventArgs>((_,_)=>{if(tracking)changed=true;}));
-  form.AddHandler(WpfSelection.SelectionChangedEvent,new SelectionChangedEventHandler((_,_)=>{if(tracking)changed=true;}));
+  form.AddHandler(Selector.SelectionChangedEvent,new SelectionChangedEventHandler((_,_)=>{if(tracking)changed=true;}));
   window.Closing+=delegate(object? _,System.ComponentModel.CancelEventArgs e)
   {
    if (LicenseRuntime.Exiting) return;
