@@ -46,7 +46,7 @@ public static class ActText
         if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA) run();
         else
         {
-            var thread = new Thread(new ThreadStart(run)) { IsBackground = true };
+            var thread = new Thread(run) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start(); thread.Join();
         }
