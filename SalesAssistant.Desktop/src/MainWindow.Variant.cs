@@ -172,7 +172,7 @@ public partial class MainWindow : Window
 			if (selected != null)
 			{
 				RecordsGrid.SelectedItem = (from row in RecordsGrid.Items.Cast<PreviewRow>()
-				where (row.Value is JournalSummary left && selected is JournalSummary right) ? (left.Id == right.Id) : ((row.Value is Meeting left2 && selected is Meeting right2) ? (left2.Id == right2.Id) : false)
+				where (row.Value is JournalSummary journal && selected is JournalSummary selectedJournal) ? (journal.Id == selectedJournal.Id) : ((row.Value is Meeting meeting && selected is Meeting selectedMeeting) ? (meeting.Id == selectedMeeting.Id) : false)
 				select row).FirstOrDefault();
 			}
 			Dispatcher.BeginInvoke((Action)delegate
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
 			{
 				Dictionary<string, string> active = contacts.GetContactNames(reminderItems.Children.OfType<DockPanel>().Select((DockPanel r) => r.Tag).OfType<string>());
 				foreach (DockPanel reminder in (from r in reminderItems.Children.OfType<DockPanel>().ToList()
-				where r.Tag is string name && !active.ContainsKey(name)
+				where r.Tag is string id && !active.ContainsKey(id)
 				select r).ToList())
 				{
 					reminderItems.Children.Remove(reminder);
