@@ -461,11 +461,11 @@ public partial class MainWindow : Window
     private void OpenCreationEditor(CreationRequest request)
     {
         if (request.Kind == CreationKind.Meeting) Dialogs.MeetingEditor(this, current!, records, null, AfterActivity, request.Date, request.Time);
-        else Dialogs.RecordEditor(this, current!, request.Kind == CreationKind.Note ? RecordKind.Note : RecordKind.JournalEntry, records, null, RefreshRecords);
+        else Dialogs.RecordEditor(this, current!, request.Kind == CreationKind.Note ? RecordKind.Note : RecordKind.History, records, null, RefreshRecords);
     }
 
     private void NewNoteClick(object sender, RoutedEventArgs e) => NewJournal(RecordKind.Note);
-    private void NewHistoryClick(object sender, RoutedEventArgs e) => NewJournal(RecordKind.JournalEntry);
+    private void NewHistoryClick(object sender, RoutedEventArgs e) => NewJournal(RecordKind.History);
     private void NewJournal(RecordKind kind)
         => CreateForContact(new CreationRequest(kind == RecordKind.Note ? CreationKind.Note : CreationKind.Journal, null, null));
 
@@ -501,7 +501,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                var kind = RecordTabs.SelectedIndex == 1 ? RecordKind.JournalEntry : RecordKind.Note;
+                var kind = RecordTabs.SelectedIndex == 1 ? RecordKind.History : RecordKind.Note;
                 recordTotal = records.CountRecords(current.ContactId, kind);
                 if (recordOffset >= recordTotal && recordOffset > 0) recordOffset = Math.Max(0, (recordTotal - 1) / 50 * 50);
                 RecordsGrid.ItemsSource = records.ListRecordSummaries(current.ContactId, kind, recordOffset, 50).Select(r => new PreviewRow(r.OccurredAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"), r.Subject, "", "", r)).ToList();
@@ -524,6 +524,6 @@ public partial class MainWindow : Window
     private void NewRecordClick(object sender, RoutedEventArgs e)
     {
         if (RecordTabs.SelectedIndex == 2) NewMeetingClick(sender, e);
-        else NewJournal(RecordTabs.SelectedIndex == 1 ? RecordKind.JournalEntry : RecordKind.Note);
+        else NewJournal(RecordTabs.SelectedIndex == 1 ? RecordKind.History : RecordKind.Note);
     }
 }
