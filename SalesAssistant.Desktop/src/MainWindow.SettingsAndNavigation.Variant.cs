@@ -68,9 +68,9 @@ public partial class MainWindow
     {
         if (current is null) return "";
         List<string> lines = [TextCatalog.Get("File No") + ": " + LicenseRuntime.DraftValue(FileNumber.Text)];
-        foreach (var input in inputs) lines.Add(Field(input.Key) + ": " + LicenseRuntime.DraftValue(input.Value.Text));
-        foreach (var input in dates) lines.Add(Field(input.Key) + ": " + LicenseRuntime.DraftValue(input.Value.RawText));
-        foreach (var input in sexes) lines.Add(Field(input.Key) + ": " + LicenseRuntime.DraftValue(Convert.ToString(input.Value.SelectedItem) ?? ""));
+        foreach (var input in inputs) lines.Add(FieldLabel(input.Key) + ": " + LicenseRuntime.DraftValue(input.Value.Text));
+        foreach (var input in dates) lines.Add(FieldLabel(input.Key) + ": " + LicenseRuntime.DraftValue(input.Value.RawText));
+        foreach (var input in sexes) lines.Add(FieldLabel(input.Key) + ": " + LicenseRuntime.DraftValue(Convert.ToString(input.Value.SelectedItem) ?? ""));
         lines.Add(TextCatalog.Get("Assistant Service") + ": " + LicenseRuntime.DraftValue(string.Join(", ", draftCategories)));
         return string.Join(Environment.NewLine, lines);
     }
