@@ -143,11 +143,11 @@ public partial class MainWindow
         // The mode checkbox applies through UpdateMode as soon as it is ticked or cleared.
         advanced.Checked += (_, _) => UpdateMode(true);
         advanced.Unchecked += (_, _) => UpdateMode(false);
-        var aboutPage = Page("Local data & guides");
-        aboutPage.Children.Add(new TextBlock { Text = SalesAssistant.Core.TextCatalog.Get("This is an offline, local application. Customer records are saved in the file you choose. The application does not upload customer records to us."), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 14) });
-        aboutPage.Children.Add(Dialogs.Button(SalesAssistant.Core.TextCatalog.Get("Block network access guide"), () => ShowHelp("block")));
-        aboutPage.Children.Add(Dialogs.Button(SalesAssistant.Core.TextCatalog.Get("Installation & Windows security guide"), () => ShowHelp("install")));
-        aboutPage.Children.Add(Dialogs.Button(SalesAssistant.Core.TextCatalog.Get("Data & privacy statement"), () => ShowHelp("privacy")));
+        var guides = Page("Local data & guides");
+        guides.Children.Add(new TextBlock { Text = SalesAssistant.Core.TextCatalog.Get("This is an offline, local application. Customer records are saved in the file you choose. The application does not upload customer records to us."), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 14) });
+        guides.Children.Add(Dialogs.Button(SalesAssistant.Core.TextCatalog.Get("Block network access guide"), () => ShowHelp("block")));
+        guides.Children.Add(Dialogs.Button(SalesAssistant.Core.TextCatalog.Get("Installation & Windows security guide"), () => ShowHelp("install")));
+        guides.Children.Add(Dialogs.Button(SalesAssistant.Core.TextCatalog.Get("Data & privacy statement"), () => ShowHelp("privacy")));
         buttons.Children.Add(Dialogs.Button(SalesAssistant.Core.TextCatalog.Get("Close"), () => w.Close())); w.ShowDialog();
 
         StackPanel Page(string title)
