@@ -13,7 +13,7 @@ public sealed class ContactListController
     public async Task LoadAsync(ContactQuery next)
     {
         var now = DateTimeOffset.UtcNow;
-        views[filter] = new(Current.Items.Count, Current.ScrollOffset, Current.SelectedFileNo, now);
+        views[filter] = new(Current.Items.Count, Current.ScrollOffset, Current.SelectedContactId, now);
         foreach (var stale in views.Where(p => now - p.Value.Seen > TimeSpan.FromMinutes(5)).Select(p => p.Key).ToArray())
             views.Remove(stale);
         while (views.Count > 16)
@@ -44,7 +44,7 @@ public sealed class ContactListController
             }
             finally { if (loadingMoreVersion == request) loadingMoreVersion = -1; }
             state.ScrollOffset = previous.Scroll;
-            state.SelectedFileNo = previous.Selected;
+            state.SelectedContactId = previous.Selected;
         }
     }
 
@@ -69,7 +69,7 @@ public sealed class ContactListController
     {
         var count = Current.Items.Count;
         var position = Current.ScrollOffset;
-        var selected = Current.SelectedFileNo;
+        var selected = Current.SelectedContactId;
         var request = version + 1;
         refreshingVersion = request;
         try
@@ -85,7 +85,7 @@ public sealed class ContactListController
                 state.HasMore = page.HasMore && page.Items.Count > 0;
             }
             state.ScrollOffset = position;
-            state.SelectedFileNo = selected;
+            state.SelectedContactId = selected;
         }
         finally { if (refreshingVersion == request) refreshingVersion = -1; }
     }
@@ -99,5 +99,5 @@ public sealed class ContactListState
     public bool HasMore { get; set; }
     public int TotalCount { get; set; }
     public double ScrollOffset { get; set; }
-    public string? SelectedFileNo { get; set; }
+    public string? SelectedContactId { get; set; }
 }

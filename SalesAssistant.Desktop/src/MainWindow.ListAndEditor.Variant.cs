@@ -42,7 +42,7 @@ public partial class MainWindow : Window
         try
         {
             ListGrid.UnselectAll();
-            lists.Current.SelectedFileNo = "";
+            lists.Current.SelectedContactId = "";
             Status(TextCatalog.Get("正在读取联系人…"));
             await lists.LoadAsync(Query());
             if (closed) return;
@@ -55,7 +55,7 @@ public partial class MainWindow : Window
             // DataGrid never clears its selection during a rebind.  Reset the
             // cached ContactId as well so row-selection events cannot restore a
             // stale choice after the new page has been displayed.
-            lists.Current.SelectedFileNo = "";
+            lists.Current.SelectedContactId = "";
             BindList();
             Status(TextCatalog.Get("就绪"));
         }
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         ListGrid.ItemsSource = null;
         ListGrid.ItemsSource = lists.Current.Items;
         ApplySortIndicators();
-        ListGrid.SelectedItem = lists.Current.Items.FirstOrDefault(v => v.ContactId == lists.Current.SelectedFileNo);
+        ListGrid.SelectedItem = lists.Current.Items.FirstOrDefault(v => v.ContactId == lists.Current.SelectedContactId);
         ListCount.Text = $"{lists.Current.TotalCount} {TextCatalog.Get("contacts")}";
         PagePosition.Text = $"{(lists.Current.TotalCount == 0 ? 0 : pageOffset / 50 + 1)} / {Math.Max(1, (lists.Current.TotalCount + 49) / 50)}";
         UpdateContactPosition();
@@ -86,7 +86,7 @@ public partial class MainWindow : Window
         // SelectedIndex here as a menu-row fallback, and do not abandon other
         // view-state work merely because the grid has an empty selection.
         if (!bindingList && ListGrid.SelectedItem is ContactSummary summary)
-            lists.Current.SelectedFileNo = summary.ContactId;
+            lists.Current.SelectedContactId = summary.ContactId;
         if (OpenContactMenu != null) UpdateContactMenu();
     }
 

@@ -401,7 +401,7 @@ public partial class MainWindow : Window
 				ContactHeading.Text = TextCatalog.Get("Detail View");
 			}
 			ListGrid.UnselectAll();
-			lists.Current.SelectedFileNo = "";
+			lists.Current.SelectedContactId = "";
 			RefreshCalendar();
 			if (reminderItems != null)
 			{

@@ -232,7 +232,7 @@ public partial class MainWindow : System.Windows.Window
                 ContactHeading.Text = SalesAssistant.Core.TextCatalog.Get("Detail View");
             }
             ListGrid.UnselectAll();
-            lists.Current.SelectedFileNo = "";
+            lists.Current.SelectedContactId = "";
             RefreshCalendar();
             if (reminderItems != null)
             {

@@ -198,7 +198,7 @@ public partial class MainWindow : Window
 		try
 		{
 			ListGrid.UnselectAll();
-			lists.Current.SelectedFileNo="";
+			lists.Current.SelectedContactId="";
 			Status(TextCatalog.Get("正在读取联系人…"));
 			await lists.LoadAsync(Query());
 			if(closed)return;
@@ -210,8 +210,8 @@ public partial class MainWindow : Window
 				await lists.LoadAsync(Query());
 				if(closed)return;
 			}
-			// Cleared again because BindList reselects whatever SelectedFileNo holds.
-			lists.Current.SelectedFileNo="";
+			// Cleared again because BindList reselects whatever SelectedContactId holds.
+			lists.Current.SelectedContactId="";
 			BindList();
 			Status(TextCatalog.Get("就绪"));
 			}catch(Exception ex)
@@ -231,7 +231,7 @@ public partial class MainWindow : Window
 		ListGrid.ItemsSource=null;
 		ListGrid.ItemsSource=lists.Current.Items;
 		ApplySortIndicators();
-		ListGrid.SelectedItem=lists.Current.Items.FirstOrDefault(v=>v.ContactId==lists.Current.SelectedFileNo);
+		ListGrid.SelectedItem=lists.Current.Items.FirstOrDefault(v=>v.ContactId==lists.Current.SelectedContactId);
 		ListCount.Text=$"{lists.Current.TotalCount} {TextCatalog.Get("contacts")}";
 		// Example: offset 100 with 120 contacts shows "3 / 3", since (120+49)/50 = 3. An empty
 		// list shows "0 / 1".
@@ -316,7 +316,7 @@ public partial class MainWindow : Window
 
 	private void ListSelected(object? sender,SelectionChangedEventArgs e){
 		// Remembers only selections the user makes, not those set by BindList.
-		if(!bindingList&&ListGrid.SelectedItem is ContactSummary selected)lists.Current.SelectedFileNo=selected.ContactId;
+		if(!bindingList&&ListGrid.SelectedItem is ContactSummary selected)lists.Current.SelectedContactId=selected.ContactId;
 		if(OpenContactMenu is not null)UpdateContactMenu();
 	}
 
