@@ -65,13 +65,13 @@ public partial class MainWindow : Window
                         return;
                     // The open database is checked against the new record before activation, so if
                     // this throws, Activate is never reached.
-                    DatabaseAccess.Check(main.LibraryPath, record);
+                    DatabaseAccess.Check(yd.LibraryPath, record);
                     // Activate receives changed; a result whose Allowed is false is reported with
                     // the same invalid-device message.
                     if (!session.Activate(text, changed).Allowed)
                         throw new InvalidDataException(TextCatalog.Get("Advanced authorization is invalid for this device."));
-                    // showOwner runs only after a successful activation and before the dialog closes.
-                    showOwner();
+                    // ye runs only after a successful activation and before the dialog closes.
+                    ye();
                     dialog.DialogResult = true;
                 }
                 catch (Exception error) { Dialogs.Error(dialog, error); }
@@ -104,21 +104,21 @@ public partial class MainWindow : Window
                 // closes; protecting the current file only reports a status.
                 if(create)
                 {
-                    main.SwitchLibrary(path);
+                    yd.SwitchLibrary(path);
                     this.owner.Close();
                 }
-                else main.Status(TextCatalog.Get("Database protection enabled."));
+                else yd.Status(TextCatalog.Get("Database protection enabled."));
             }catch(Exception error){Dialogs.Error(this.owner,error);}
         }
         public void ProtectCurrent()
         {
             // LeaveCurrent must return true before the open file is protected in place; create is
             // false, so no new store is constructed.
-            if(main.LeaveCurrent())Protect(main.LibraryPath,false);
+            if(yd.LeaveCurrent())Protect(yd.LibraryPath,false);
         }
         public void ProtectNew()
         {
-            if(!main.LeaveCurrent())return;
+            if(!yd.LeaveCurrent())return;
             // Overwrite prompting is off; an existing name is refused after the picker closes, so
             // protection never targets a file that already exists.
             var dialog=new Microsoft.Win32.SaveFileDialog{Filter="CRM (*.salesdb)|*.salesdb",DefaultExt=".salesdb",AddExtension=true,OverwritePrompt=false};
@@ -139,10 +139,10 @@ public partial class MainWindow : Window
             {
                 if(copies.IsChecked==true)
                 {
-                    if(!main.LeaveCurrent()){copies.IsChecked=false;return;}
-                    DatabaseIdentity.EnableCopies(main.LibraryPath);
+                    if(!yd.LeaveCurrent()){copies.IsChecked=false;return;}
+                    DatabaseIdentity.EnableCopies(yd.LibraryPath);
                 }
-                options.CopyChecksEnabled=copies.IsChecked==true;Preferences.Save();main.ConfigureCopyChecks();
+                options.CopyChecksEnabled=copies.IsChecked==true;Preferences.Save();yd.ConfigureCopyChecks();
             }catch(Exception error){copies.IsChecked=options.CopyChecksEnabled;Dialogs.Error(owner,error);}
         }
     }
